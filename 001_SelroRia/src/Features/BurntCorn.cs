@@ -1,0 +1,30 @@
+using UnityEngine;
+
+namespace SelroRia.Features
+{
+    internal class BurntCorn : MonoBehaviour
+    {
+        public Material NewCornMat;
+        public MeshRenderer CornRenderer;
+        public bool burn = true;
+
+        public void BurnCorn()
+        {
+            CornRenderer.material = NewCornMat;
+        }
+
+        /// <summary>
+        /// This burns every BurntCorn in the scene, not just this one, and skips those with burn
+        /// set to false.
+        /// </summary>
+        public void BurnAllCorn()
+        {
+            BurntCorn[] corn = FindObjectsOfType<BurntCorn>();
+            foreach (BurntCorn cornRend in corn)
+            {
+                if (!cornRend.burn) continue;
+                cornRend.BurnCorn();
+            }
+        }
+    }
+}

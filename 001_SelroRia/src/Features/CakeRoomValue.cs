@@ -1,0 +1,12 @@
+using UnityEngine;
+namespace SelroRia.Features;
+
+
+
+
+/// <summary>
+/// Holds no members.
+/// </summary>
+class CakeRoomValue
+{
+}

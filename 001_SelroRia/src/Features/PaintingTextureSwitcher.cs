@@ -1,0 +1,57 @@
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace SelroRia.Features;
+
+internal class PaintingTextureSwitcher : MonoBehaviour
+{
+    private List<PaintingTextureSwitcher> paintingTextureSwitchers = new();
+    public bool PaintingSetter;
+    public List<Texture2D> Textures;
+    public MeshRenderer Renderer;
+
+    /// <summary>
+    /// Sets material slot 3 directly; painting must be a valid index into Textures.
+    /// </summary>
+    public void SetPaintingTexture(int painting)
+    {
+        Renderer.materials[3].SetTexture("_BaseColorMap", Textures[painting]);
+    }
+
+    public void Start()
+    {
+        // Only the one instance marked PaintingSetter assigns textures to all the others.
+        if (PaintingSetter) StartCoroutine(DelayPaintingCoroutine());
+    }
+
+    private IEnumerator DelayPaintingCoroutine()
+    {
+        while (!RoundManager.Instance.dungeonCompletedGenerating) yield return null;
+        // Waits until the dungeon finishes generating plus six seconds, so spawned paintings exist
+        // before the scene is searched.
+        yield return new WaitForSeconds(6);
+        SetPainting();
+    }
+
+    private void SetPainting()
+    {
+        var painting = FindObjectsOfType<PaintingTextureSwitcher>();
+
+        var current = 0;
+
+        foreach (var paint in painting)
+        {
+            if (paint.PaintingSetter) continue;
+            // Each non-setter painting gets the next counter value, wrapped into its own texture
+            // count and clamped to a valid index.
+            var p = current;
+            while (p > paint.Textures.Count) p -= paint.Textures.Count;
+
+            p = Mathf.Clamp(p, 0, paint.Textures.Count - 1);
+
+            paint.Renderer.materials[3].SetTexture("_BaseColorMap", paint.Textures[p]);
+            current++;
+        }
+    }
+}
