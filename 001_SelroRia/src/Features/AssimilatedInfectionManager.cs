@@ -1,4 +1,5 @@
 using System;
+using SelroRia.EnemyAiChanges;
 using UnityEngine;
 
 namespace SelroRia.Features

@@ -6,7 +6,6 @@ using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
-using SelroRia.PluginBehavior;
 
 namespace SelroRia.Features
 {

@@ -8,7 +8,6 @@ using UnityEngine.UI;
 using UnityEngine.AI;
 using UnityEngine.Rendering.HighDefinition;
 using TMPro;
-using SelroRia.System;
 
 namespace SelroRia.Features
 {

@@ -30,7 +30,7 @@ namespace SelroRia.Features
             base.__initializeRpcs();
         }
 
-        protected internal override string __getTypeName()
+        protected override string __getTypeName()
         {
             return "HostLimiter";
         }

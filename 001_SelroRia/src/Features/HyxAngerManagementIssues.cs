@@ -238,7 +238,7 @@ namespace SelroRia.Features
             target.__rpc_exec_stage = __RpcExecStage.None;
         }
 
-        protected internal override string __getTypeName()
+        protected override string __getTypeName()
         {
             return "HyxAngerManagementIssues";
         }

@@ -1,7 +1,6 @@
 using System.Collections;
 using UnityEngine;
 using SelroRia.Features;
-using SelroRia.Misc;
 
 namespace SelroRia.Features;
 

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using BepInEx;
 using DunGen;
-using MaxWasUnavailable.LethalModDataLib.Enums;
-using MaxWasUnavailable.LethalModDataLib.Extenders;
 using UnityEngine;
 using UnityEngine.AI;
 using BepInEx.Configuration;

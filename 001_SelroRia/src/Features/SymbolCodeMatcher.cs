@@ -4,7 +4,6 @@ using System.Linq;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
-using SelroRia.Helpers;
 
 namespace SelroRia.Features;
 

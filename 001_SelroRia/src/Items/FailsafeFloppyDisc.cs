@@ -126,7 +126,7 @@ namespace SelroRia.Items
             ((FailsafeFloppyDisc)target).UnlockFailsafeMoonsClientRpc(str);
             target.__rpc_exec_stage = __RpcExecStage.None;
         } // client receives from server
-        protected internal override string __getTypeName() => nameof(FailsafeFloppyDisc);
+        protected override string __getTypeName() => nameof(FailsafeFloppyDisc);
 
 
     }
