@@ -216,7 +216,7 @@ namespace DilapidatedManor.Features
             bool LeftAttack = false;
             float RandomNumBetween0and1 = UnityEngine.Random.value;
 
-            if (AttackCounter > 12) FinalSequence = 1;
+            if (AttackCounter > 12 && FinalSequence == 0) FinalSequence = 1;
 
             if (FinalSequence > 0)
             {

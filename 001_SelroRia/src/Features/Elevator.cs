@@ -151,7 +151,7 @@ namespace SelroRia.Features
             // Out-of-range floors are dropped on the server before reaching clients.
             if (floor < 0 || floor >= ElevatorFloors.Count)
                 return;
-            MoveToFloorClientRpc(floor, outsideButton, false);
+            MoveToFloorClientRpc(floor, outsideButton, floor > CurrentFloor);
         }
 
         [ClientRpc]
@@ -211,8 +211,6 @@ namespace SelroRia.Features
 
             var tEnd = ElevatorFloors[CurrentFloor].position;
 
-            // Requests from floor and panel buttons always pass MovingUp false, so they play the
-            // down animation even when going up.
             if (MovingUp)
                 ElevatorAnimator.SetTrigger("ElevatorMoveUp");
             else
