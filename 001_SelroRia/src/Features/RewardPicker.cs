@@ -26,7 +26,7 @@ namespace SelroRia.Features
         /// Luck shifts the goals: each 0.1 luck lowers BadValueGoal by 8 and raises MidValueGoal by
         /// 16 and GodValueGoal by 2.
         /// </summary>
-        private void awake()
+        private void Awake()
         {
             float euc = TimeOfDay.Instance.luckValue;
             BadValueGoal -= (int)(8 * (euc * 10));
