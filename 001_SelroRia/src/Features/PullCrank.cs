@@ -95,10 +95,8 @@ namespace SelroRia.Features
             else
             {
                 MoveTimer = 0;
-                // CurrentLight can reach Lights.Count, one past the last index. For that tick no
-                // light is lit, and a crank then counts as a miss, because CorrectLight is always
-                // below Lights.Count.
-                if (CurrentLight < Lights.Count)
+                // After the last LED the light wraps back to the first.
+                if (CurrentLight < Lights.Count - 1)
                     CurrentLight += 1;
                 else
                     CurrentLight = 0;

@@ -67,13 +67,12 @@ namespace SelroRia.Features
                 {
                     if (MachineFinishTime < MachineFinishTimer)
                     {
-                        // Fewer than ValveAmount - 2 closed means three or more valves are open,
-                        // so progress runs at a tenth of real time. This first test catches every
-                        // case the second one would, so with four or more open the rate is still
-                        // 0.1.
-                        if (ValveAmountClosed < ValveAmount - 2)     MachineFinishTime += Time.deltaTime * 0.1f;
-                        else if (ValveAmountClosed < ValveAmount - 4) MachineFinishTime += Time.deltaTime * 0.3f;
-                        else                                          MachineFinishTime += Time.deltaTime / (ValveAmount / ValveAmountClosed);
+                        // Fewer than ValveAmount - 4 closed means five or more valves are open,
+                        // so progress runs at a tenth of real time; three or four open give 0.3,
+                        // and fewer run at the share of valves closed.
+                        if (ValveAmountClosed < ValveAmount - 4)     MachineFinishTime += Time.deltaTime * 0.1f;
+                        else if (ValveAmountClosed < ValveAmount - 2) MachineFinishTime += Time.deltaTime * 0.3f;
+                        else                                          MachineFinishTime += Time.deltaTime / ((float)ValveAmount / ValveAmountClosed);
                     }
                     else
                     {
