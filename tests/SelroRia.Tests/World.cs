@@ -27,6 +27,20 @@ public abstract class World
         BepInEx.Paths.ConfigPath = Folder;
         LethalModDataLib.Base.ModDataContainer.SaveFolder = Folder;
         ES3.SaveFolder = Folder;
+        if (HarmonyLib.Harmony.HasAnyPatches(SelroRiaPlugin.Harmony.Id)) SelroRiaPlugin.Harmony.UnpatchAll(SelroRiaPlugin.Harmony.Id);
+        SelroRiaPlugin.CurrentSave = null;
+    }
+
+    /// <summary>Loads the plug-in as the mod loader does: its Awake binds the config and applies the save patches.</summary>
+    protected static SelroRiaPlugin LoadPlugin() => new GameObject("BepInEx_Manager").AddComponent<SelroRiaPlugin>();
+
+    /// <summary>Loads the plug-in, starts the host and runs the round's first frame, so the save loads as on a round start.</summary>
+    protected PlayerControllerB StartRound()
+    {
+        LoadPlugin();
+        Host();
+        Engine.Frame();
+        return Player;
     }
 
     /// <summary>Starts the host with the game's singletons and one local player, as a round on the host has them.</summary>
