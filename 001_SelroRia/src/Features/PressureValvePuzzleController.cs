@@ -158,9 +158,10 @@ internal class PressureValvePuzzleController : NetworkBehaviour
         List<PressureValve> valvesCopy = new List<PressureValve>();
         valvesCopy.AddRange(PressureValves);
 
-        // Each pass removes the valve it used, so each valve shifts the target once, either up or
-        // down; the target can therefore equal the start value.
-        for (int i = 0; i < valvesCopy.Count + tidyCount; i++)
+        // The pass count is taken before the loop and each pass removes the valve it used, so each
+        // valve shifts the target once, either up or down; the target can therefore equal the
+        // start value.
+        for (int i = 0, passes = valvesCopy.Count + tidyCount; i < passes; i++)
         {
             bool add = Random.Range(0f, 1f) < 0.5f;
             int index = Random.Range(0, valvesCopy.Count);

@@ -62,10 +62,9 @@ namespace SelroRia.Features
                 while (!check)
                 {
                     randLabel = UnityEngine.Random.Range(0, Labels.Count);
-                    // The check is against the whole array, still zero-filled for wires not yet
-                    // assigned. Index 0 can therefore never be picked, and Labels needs at least
-                    // Wires.Count + 1 entries.
-                    if (!WireLabelIds.Contains(randLabel)) { check = true; }
+                    // The check is against the wires already assigned, so labels stay distinct and
+                    // Labels needs at least Wires.Count entries.
+                    if (!WireLabelIds.Take(i).Contains(randLabel)) { check = true; }
                 }
                 WireLabelIds[i] = randLabel;
             }
@@ -77,9 +76,9 @@ namespace SelroRia.Features
                 while (!check)
                 {
                     rand = UnityEngine.Random.Range(0, Wires.Count);
-                    // For the same reason, wire 0 can never get a hazard. Hazards.Count must stay
-                    // below Wires.Count or the loop never ends.
-                    if (!WireHazardIds.Contains(rand)) { check = true; }
+                    // Likewise each hazard gets a distinct wire. Hazards.Count must not exceed
+                    // Wires.Count or the loop never ends.
+                    if (!WireHazardIds.Take(i).Contains(rand)) { check = true; }
                 }
                 WireHazardIds[i] = rand;
                 Hazards[i].WireHazardId = i;
