@@ -233,6 +233,12 @@ namespace GameNetcodeStuff
             var held = currentlyHeldObjectServer;
             currentlyHeldObjectServer = null;
             isHoldingObject = false;
+            // Placing onto a NetworkObject parents the item to it at the given local position.
+            if (held != null && placeObject && parentObjectTo != null)
+            {
+                held.transform.SetParent(parentObjectTo.transform);
+                held.transform.localPosition = placePosition;
+            }
             held?.DiscardItem();
         }
     }

@@ -317,8 +317,8 @@ namespace SelroRia.Features
                             CanStartGame = true;
                         }
                     }
-                    // When the inactivity timer runs out during a battle, the game ends with no
-                    // override, so the winner is decided by which figures are still alive.
+                    // When the inactivity timer runs out during a battle, the game ends as a draw:
+                    // both figures are marked dead, so neither is crowned.
                     if (BattleEndCountdown > 0)
                     {
                         BattleEndCountdown -= Time.deltaTime;
@@ -327,6 +327,7 @@ namespace SelroRia.Features
                     {
                         if (InBattle)
                         {
+                            FigureA.Dead = FigureB.Dead = true;
                             PreviousHealthA = FigureA.Health;
                             PreviousHealthB = FigureB.Health;
                             DisplayMovesClientRpc(true, true, -2, -2, 0, 0, PreviousHealthA, PreviousHealthB);
@@ -442,16 +443,6 @@ namespace SelroRia.Features
         [ServerRpc(RequireOwnership = false)]
         public void PlaceActionFigureServerRpc(ulong objectId, int player, int figureId)
         {
-            //Server side set my values to compare them
-            if (figureId == 0)
-            {
-                LocalPlayerAid = player;
-            }
-            else
-            {
-                LocalPlayerBid = player;
-            }
-
             // if the board object is placed:
             if (NetworkObject.IsSpawned)
             {
@@ -465,6 +456,16 @@ namespace SelroRia.Features
                 if (component == null)
                 {
                     return;
+                }
+
+                //Server side set my values to compare them
+                if (figureId == 0)
+                {
+                    LocalPlayerAid = player;
+                }
+                else
+                {
+                    LocalPlayerBid = player;
                 }
 
                 JustPlacedTimer = 0.5f;
@@ -671,6 +672,9 @@ namespace SelroRia.Features
             CardStealSequenceB = false;
             BlindedRoundsCounterA = 0;
             BlindedRoundsCounterB = 0;
+            ExtraDefenceRoundCounterA = 0;
+            ExtraDefenceRoundCounterB = 0;
+            RemoveCardsImpulse = false;
             ChosenStealCardA = -1;
             ChosenStealCardB = -1;
             ChosenStealMoveA = -1;
