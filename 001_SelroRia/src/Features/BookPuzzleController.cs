@@ -95,6 +95,7 @@ namespace SelroRia.Features
                 // HasFinished makes later pulls and timer ticks no-ops.
                 HasFinished = true;
                 Animator.SetTrigger("open");
+                HostEvent.Invoke();
                 SetPuzzleActiveClientRpc(false, HasFinished);
                 CompletePuzzleClientRpc();
             }

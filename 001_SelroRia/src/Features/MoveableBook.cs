@@ -31,10 +31,9 @@ namespace SelroRia.Features
         {
             BookMoved = true;
             MoveBookClientRpc(true);
-            // The check runs before the pull count goes up, so it sees the count without this
-            // book.
-            Controller.CheckValues();
+            // The pull count goes up before the check, so it includes this book.
             Controller.BooksPulled += 1;
+            Controller.CheckValues();
         }
 
         [ClientRpc]
