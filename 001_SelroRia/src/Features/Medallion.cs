@@ -76,9 +76,8 @@ namespace SelroRia.Features
                         {
                             CurseIntervalTimer = 0;
                             PickCurseEffect();
-                            // Random.Range with int bounds excludes the max, so this is always 0
-                            // and the stage always advances after each effect until it reaches 3.
-                            int value = Random.Range(0, 1);
+                            // A roll in 0..1: one effect in five advances the stage, up to 3.
+                            float value = Random.Range(0f, 1f);
                             if (value < 0.2f && CurseStage < 3)
                                 CurseStage++;
                         }

@@ -103,6 +103,7 @@ namespace SelroRia.Items
             }
             else
             {
+                if (RadarVisible) RemoveReducerFromRadar();
                 ReducerLoopSfx.Stop();
                 ReducerSfx.PlayOneShot(ReducerDisableClip);
                 DeFogParticles.Stop();
