@@ -53,5 +53,6 @@ public class MoldSpreadManager : MonoBehaviour
 
 public class StartMatchLever : NetworkBehaviour
 {
-    public void PlayLeverPullEffectsServerRpc(bool leverPulled) { }
+    public bool LeverPullEffectsPlayed;
+    public void PlayLeverPullEffectsServerRpc(bool leverPulled) => LeverPullEffectsPlayed = leverPulled;
 }

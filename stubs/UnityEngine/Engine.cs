@@ -192,7 +192,7 @@ namespace UnityEngine
             if (obj is GameObject g)
             {
                 foreach (var child in g.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (var c in g.components.ToList()) DestroyNow(c);
+                foreach (var c in g.components.Where(c => c is not Transform).ToList()) DestroyNow(c);
                 g.destroyed = true;
                 g.transform.parent?.children.Remove(g.transform);
                 scene.Remove(g);

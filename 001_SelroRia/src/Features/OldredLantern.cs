@@ -32,6 +32,7 @@ namespace SelroRia.Features
         public List<AudioClip> FlickerAudioClips;
 
         private float BlinkTime = 0f;
+        private Coroutine LightCoroutine;
 
         private void Awake()
         {
@@ -42,7 +43,7 @@ namespace SelroRia.Features
             // Adds 0 to RandomDelay seconds once per instance, so lanterns with equal settings
             // drift out of step.
             LightOffSeconds += Random.Range(0, RandomDelay);
-            StartCoroutine(LightBrightenCoroutine());
+            LightCoroutine = StartCoroutine(LightBrightenCoroutine());
         }
 
         // Update is called once per frame
@@ -128,17 +129,16 @@ namespace SelroRia.Features
             // Each cycle starts a fresh coroutine instead of looping, so only one chain runs as
             // long as nothing else starts another.
             if (cycleDone)
-                StartCoroutine(LightBrightenCoroutine());
+                LightCoroutine = StartCoroutine(LightBrightenCoroutine());
 
             yield return null;
         }
 
         public void SetEclipsedLighting()
         {
-            // StopCoroutine with a new enumerator does not match the running one, so the existing
-            // cycle keeps running alongside the new one.
-            StopCoroutine(LightBrightenCoroutine());
-            StartCoroutine(LightBrightenCoroutine());
+            // Stops the running cycle through its handle and runs the eclipsed cycle in its place.
+            StopCoroutine(LightCoroutine);
+            LightCoroutine = StartCoroutine(EclipsedLightCoroutine());
 
             var color = new Color(0.7264151f, 0.2706924f, 0.2706924f);
             foreach (var light in LightComponents)
@@ -150,9 +150,7 @@ namespace SelroRia.Features
         IEnumerator EclipsedLightCoroutine()
         {
             var flickerThisTime = false;
-            // The flag starts false, so the loop body never runs and the coroutine ends without
-            // restarting.
-            while (flickerThisTime)
+            while (!flickerThisTime)
             {
                 if (LightTimeOff < LightOffSeconds / 4)
                     LightTimeOff += Time.deltaTime;

@@ -46,7 +46,7 @@ internal class PaintingTextureSwitcher : MonoBehaviour
             // Each non-setter painting gets the next counter value, wrapped into its own texture
             // count and clamped to a valid index.
             var p = current;
-            while (p > paint.Textures.Count) p -= paint.Textures.Count;
+            while (p >= paint.Textures.Count) p -= paint.Textures.Count;
 
             p = Mathf.Clamp(p, 0, paint.Textures.Count - 1);
 
