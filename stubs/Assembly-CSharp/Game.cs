@@ -30,8 +30,6 @@ public class Item : ScriptableObject
 public class ScanNodeProperties : MonoBehaviour
 {
     public string headerText = "";
-    public string subText = "";
-    public int scrapValue;
 }
 
 [System.Serializable]

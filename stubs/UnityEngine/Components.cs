@@ -8,10 +8,7 @@ namespace UnityEngine
 {
     public class ScriptableObject : Object { }
 
-    public class AudioClip : Object
-    {
-        public float length = 1f;
-    }
+    public class AudioClip : Object { }
 
     public class AudioSource : Behaviour
     {
@@ -19,7 +16,6 @@ namespace UnityEngine
         public AudioClip clip;
         public float pitch = 1f;
         public float maxDistance = 500f;
-        public bool loop;
         public bool isPlaying { get; private set; }
         public readonly List<AudioClip> PlayedOneShots = new();
         public float volume { get => volumeField; set => volumeField = Mathf.Clamp01(value); }
@@ -46,8 +42,6 @@ namespace UnityEngine
         public void SetInteger(string name, int value) => Parameters[name] = value;
         public int GetInteger(string name) => Parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
         public void SetTrigger(string name) { Parameters[name] = true; Triggers.Add(name); }
-        public void ResetTrigger(string name) => Parameters.Remove(name);
-        public void Play(string stateName) => CurrentState = stateName;
         public string CurrentState;
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { state = CurrentState };
     }
@@ -55,27 +49,17 @@ namespace UnityEngine
     public class Texture : Object { }
     public class Texture2D : Texture { }
 
-    public class Shader : Object
-    {
-        public static int PropertyToID(string name) => name.GetHashCode();
-    }
-
     public class Material : Object
     {
         public readonly Dictionary<string, object> Properties = new();
         public Material() { }
         public Material(Material source) { foreach (var p in source.Properties) Properties[p.Key] = p.Value; name = source.name; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void SetTexture(string name, Texture value) => Properties[name] = value;
         public Texture GetTexture(string name) => Properties.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetColor(string name, Color value) => Properties[name] = value;
         public Color GetColor(string name) => Properties.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetFloat(string name, float value) => Properties[name] = value;
         public float GetFloat(string name) => Properties.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => Properties[name] = value;
-        public void EnableKeyword(string keyword) => Properties[keyword] = true;
-        public void DisableKeyword(string keyword) => Properties[keyword] = false;
         internal override Object CloneObject() => new Material(this);
     }
 
@@ -89,13 +73,11 @@ namespace UnityEngine
             get => materialsField.Length > 0 ? materialsField[0] : null;
             set { if (materialsField.Length == 0) materialsField = new Material[1]; materialsField[0] = value; }
         }
-        public Material sharedMaterial { get => material; set => material = value; }
         public Material[] materials { get => materialsField; set => materialsField = value ?? new Material[0]; }
         public Material[] sharedMaterials { get => materialsField; set => materials = value; }
     }
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
 
     public class Light : Behaviour
     {
@@ -117,17 +99,11 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
     }
     public class BoxCollider : Collider
     {
         public Vector3 center;
         public Vector3 size = new Vector3(1f, 1f, 1f);
-    }
-    public class Rigidbody : Component
-    {
-        public bool isKinematic;
-        public bool useGravity = true;
     }
 
     public class Canvas : Behaviour

@@ -12,21 +12,16 @@ namespace UnityEngine
     {
         public static float deltaTime => Engine.DeltaTime;
         public static float fixedDeltaTime => Engine.DeltaTime;
-        public static float time => (float)Engine.Now;
-        public static int frameCount => Engine.FrameCount;
     }
 
     public static class Debug
     {
         public static bool Quiet = true;
         public static void Log(object message) { if (!Quiet) Console.WriteLine(message); }
-        public static void LogWarning(object message) => Log(message);
         public static void LogError(object message) => Log(message);
     }
 
     public class YieldInstruction { }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
@@ -58,7 +53,7 @@ namespace UnityEngine
 
     public static class Engine
     {
-        sealed class Timed { public double at; public Action action; public MonoBehaviour owner; }
+        sealed class Timed { public double at; public Action action; }
 
         static readonly List<GameObject> scene = new();
         static readonly List<Coroutine> coroutines = new();
@@ -212,10 +207,7 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        internal static void After(float seconds, Action action, MonoBehaviour owner = null)
-            => timers.Add(new Timed { at = Now + seconds, action = action, owner = owner });
-
-        internal static void CancelInvokes(MonoBehaviour owner) => timers.RemoveAll(t => t.owner == owner);
+        internal static void After(float seconds, Action action) => timers.Add(new Timed { at = Now + seconds, action = action });
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {

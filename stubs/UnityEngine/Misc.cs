@@ -51,8 +51,6 @@ namespace UnityEngine.Rendering.HighDefinition
         public float lightDimmer = 1f;
         public float volumetricDimmer = 1f;
         public float fadeDistance = 10000f;
-        public void SetIntensity(float value) => intensity = value;
-        public void SetColor(Color value) => color = value;
     }
 
     public class DecalProjector : Behaviour
@@ -69,7 +67,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public struct LocalVolumetricFogArtistParameters
     {
         public Vector3 size;
-        public float meanFreePath;
     }
 }
 
