@@ -14,17 +14,11 @@ public enum ScreenShakeType { Small, Big, Long, VeryStrong }
 public class SelectableLevel : ScriptableObject
 {
     public string sceneName = "";
-    public string PlanetName = "";
-    public int levelID;
 }
 
 public class Item : ScriptableObject
 {
-    public string itemName = "";
     public GameObject spawnPrefab;
-    public bool isScrap;
-    public int minValue, maxValue;
-    public float weight = 1f;
 }
 
 public class ScanNodeProperties : MonoBehaviour
@@ -163,7 +157,6 @@ public class GrabbableObject : NetworkBehaviour
     public Item itemProperties;
     public PlayerControllerB playerHeldBy;
     public bool isHeld;
-    public bool isPocketed;
     public bool isBeingUsed;
     public bool grabbable = true;
     public bool isInFactory = true;
@@ -175,8 +168,8 @@ public class GrabbableObject : NetworkBehaviour
     public virtual void Update() { }
     public virtual void LateUpdate() { }
     public virtual void GrabItem() { }
-    public virtual void EquipItem() => isPocketed = false;
-    public virtual void PocketItem() => isPocketed = true;
+    public virtual void EquipItem() { }
+    public virtual void PocketItem() { }
     public virtual void DiscardItem() { isHeld = false; playerHeldBy = null; }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
 }
