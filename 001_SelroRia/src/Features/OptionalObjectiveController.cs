@@ -213,7 +213,7 @@ namespace SelroRia.Features
                 }
 
                 if (prefab.GetComponent<NetworkObject>() == null)
-                    Destroy(prefab);
+                    Destroy(prefab.gameObject);
             }
         }
 
@@ -221,7 +221,8 @@ namespace SelroRia.Features
         {
             FindAllObjectivePrefabs();
 
-            if (IsServer)
+            // A controller that despawned itself above picks no objective.
+            if (IsServer && IsSpawned)
             {
                 int computedObjective = UnityEngine.Random.Range(0, ObjectiveEntries.Count);
 
