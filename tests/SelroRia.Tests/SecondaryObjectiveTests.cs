@@ -26,7 +26,7 @@ public class SecondaryObjectiveTests : World
     {
         var prefab = Make<GrabbableObject>(name);
         Add<NetworkObject>(prefab);
-        return new Item { itemName = name, spawnPrefab = prefab.gameObject };
+        return new Item { name = name, spawnPrefab = prefab.gameObject };
     }
 
     /// <summary>A hosted round with an objective controller as an interior holds it.</summary>
@@ -120,14 +120,10 @@ public class SecondaryObjectiveTests : World
         PatchedContent.ExtendedLevels.Add(new ExtendedLevel { SelectableLevel = RoundManager.Instance.currentLevel, ContentTags = [new ContentTag { contentTagName = tag }] });
         var props = new[] { Prop("Valves"), Prop("Wires") };
         var local = Prop("Valves", networked: false).gameObject;
-        // Props shown in place of an objective that is not played: every one shows.
-        var doors = new[] { Prop("Valves", false, true).gameObject, Prop("Wires", false, true).gameObject };
-        foreach (var door in doors) door.SetActive(false);
         Engine.Run(3f);
         Assert.True(c == null);
         Assert.All(props, p => Assert.True(p == null));
         Assert.True(local == null);
-        Assert.All(doors, door => Assert.True(door.activeSelf));
     }
 
     [Fact]

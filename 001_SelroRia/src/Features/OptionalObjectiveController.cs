@@ -221,8 +221,7 @@ namespace SelroRia.Features
         {
             FindAllObjectivePrefabs();
 
-            // A controller that despawned itself above picks no objective.
-            if (IsServer && IsSpawned)
+            if (IsServer)
             {
                 int computedObjective = UnityEngine.Random.Range(0, ObjectiveEntries.Count);
 
