@@ -25,7 +25,6 @@ public class CodeAndDialTests : World
 
     static AudioClip Clip(string name) => new() { name = name };
     static List<AudioClip> Clips(int n) => Enumerable.Range(0, n).Select(i => Clip("clip" + i)).ToList();
-    static List<T> Many<T>(int n, Func<T> make) => Enumerable.Range(0, n).Select(_ => make()).ToList();
 
     /// <summary>Sets private serialized fields, names separated by spaces, as the scene holds them.</summary>
     static void Wire(object target, string names, params object[] values)

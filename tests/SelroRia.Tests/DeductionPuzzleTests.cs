@@ -15,12 +15,6 @@ public class DeductionPuzzleTests : World
     // The game routes a player's use only to an interactable trigger.
     void Use(InteractTrigger trigger) { if (trigger.interactable) trigger.onInteract.Invoke(Player); }
 
-    static InteractTrigger Trigger(Action use)
-    {
-        var trigger = Make<InteractTrigger>();
-        trigger.onInteract.AddListener(_ => use());
-        return trigger;
-    }
 
     static MeshRenderer Screen() { var r = Make<MeshRenderer>(); r.material = new Material(); return r; }
     static Texture Shown(Renderer r) => r.material.GetTexture("_BaseColorMap");

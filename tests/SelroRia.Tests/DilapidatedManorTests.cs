@@ -12,7 +12,6 @@ public class DilapidatedManorTests : World
 {
     readonly List<string> events = [];
 
-    static List<T> Many<T>(int n, Func<T> make) => Enumerable.Range(0, n).Select(_ => make()).ToList();
 
     [Fact]
     public void AnimationManagerSetsItsNamedBool()

@@ -59,18 +59,6 @@ public class ProgressTests : World
         return c;
     }
 
-    static InteractTrigger Trigger(Action act)
-    {
-        var trigger = Make<InteractTrigger>();
-        trigger.onInteract.AddListener(_ => act());
-        return trigger;
-    }
-
-    void Press(InteractTrigger trigger)
-    {
-        Assert.True(trigger.interactable);
-        trigger.onInteract.Invoke(Player);
-    }
 
     static void Day(float fraction)
     {

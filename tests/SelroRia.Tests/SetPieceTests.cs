@@ -15,18 +15,6 @@ public class SetPieceTests : World
     static List<T> Many<T>(int n) where T : Component => Enumerable.Range(0, n).Select(i => Make<T>(typeof(T).Name + i)).ToList();
     static AnimationCurve Linear => new(new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f));
 
-    static InteractTrigger Trigger(Action act)
-    {
-        var trigger = Make<InteractTrigger>();
-        trigger.onInteract.AddListener(_ => act());
-        return trigger;
-    }
-
-    void Press(InteractTrigger trigger)
-    {
-        Assert.True(trigger.interactable);
-        trigger.onInteract.Invoke(Player);
-    }
 
     static void Enter(Component zone, PlayerControllerB player)
     {

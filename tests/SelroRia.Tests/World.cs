@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using System.Reflection;
 using GameNetcodeStuff;
@@ -87,6 +89,23 @@ public abstract class World
         (component.GetComponent<NetworkObject>() ?? component.gameObject.AddComponent<NetworkObject>()).Spawn();
         return component;
     }
+
+    /// <summary>A trigger whose onInteract the scene wires to the given call.</summary>
+    protected static InteractTrigger Trigger(Action act)
+    {
+        var trigger = Make<InteractTrigger>();
+        trigger.onInteract.AddListener(_ => act());
+        return trigger;
+    }
+
+    /// <summary>The local player uses a trigger, which must be interactable.</summary>
+    protected void Press(InteractTrigger trigger)
+    {
+        Assert.True(trigger.interactable);
+        trigger.onInteract.Invoke(Player);
+    }
+
+    protected static List<T> Many<T>(int n, Func<T> make) => Enumerable.Range(0, n).Select(_ => make()).ToList();
 
     protected static T Add<T>(Component owner) where T : Component => owner.gameObject.AddComponent<T>();
     protected static T Make<T>(string name = null) where T : Component => new GameObject(name ?? typeof(T).Name).AddComponent<T>();
