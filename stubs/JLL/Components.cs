@@ -7,12 +7,10 @@ namespace JLL.Components
     public class JMessageLogger : MonoBehaviour
     {
         public string logName;
-        public string LastTipHeader;
         public string LastTip;
 
         public void SendTip(string message)
         {
-            LastTipHeader = logName;
             LastTip = message;
         }
     }

@@ -10,13 +10,12 @@ namespace LethalModDataLib.Base
 {
     public abstract class ModDataContainer
     {
-        // The file is SaveFolder/<SaveSlot>.<container type's full name>.json; tests point SaveFolder at a temporary folder.
+        // The file is SaveFolder/<container type's full name>.json; tests point SaveFolder at a temporary folder.
         public static string SaveFolder { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "ModData");
-        public static string SaveSlot { get; set; } = "LCSaveFile1";
 
         static readonly JsonSerializerOptions Options = new() { IncludeFields = true, WriteIndented = true };
 
-        public string FilePath => Path.Combine(SaveFolder, $"{SaveSlot}.{GetType().FullName}.json");
+        public string FilePath => Path.Combine(SaveFolder, $"{GetType().FullName}.json");
 
         public void Save()
         {
