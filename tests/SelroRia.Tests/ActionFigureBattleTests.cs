@@ -244,6 +244,37 @@ public class ActionFigureBattleTests : World
         Assert.True(figureA.GrabbableObject.grabbable && Trigger("GameStartTrigger").interactable);
     }
 
+    // Before the mend the steal cards stayed playable after the battle ended and dealt a hand outside it.
+    [Fact]
+    public void AnEndDuringAStealPickLocksTheStealCards()
+    {
+        Begin();
+        Play(4, 1);
+        Assert.True(Triggers("StealTriggersA")[0].interactable);
+        other.KillPlayer(Vector3.zero);
+        Engine.Run(4);
+        Assert.False(Get<bool>(board, "InBattle"));
+        Assert.All(Triggers("StealTriggersA"), t => Assert.False(t.interactable));
+    }
+
+    // Before the mend one player controlling both figures ended the battle twice by dying.
+    [Fact]
+    public void OnePlayerAsBothSidesDyingEndsTheBattleOnce()
+    {
+        Table();
+        Hold(Player, figureA.GrabbableObject);
+        Trigger("ActionfigurePlaceTriggerA").onInteract.Invoke(Player);
+        Hold(Player, figureB.GrabbableObject);
+        Trigger("ActionfigurePlaceTriggerB").onInteract.Invoke(Player);
+        Engine.Run(1);
+        Trigger("GameStartTrigger").onInteract.Invoke(Player);
+        Engine.Run(3);
+        Player.KillPlayer(Vector3.zero);
+        Engine.Run(4);
+        Assert.Single(figureA.Animator.Triggers, t => t is "BattleWin" or "BattleLose");
+        Assert.Single(figureB.Animator.Triggers, t => t is "BattleWin" or "BattleLose");
+    }
+
     // Before the mend the other player's press on A, with no figure in hand, made them A's controller.
     [Fact]
     public void HoldingAnotherItemPlacesNothingAndTakesNoSide()

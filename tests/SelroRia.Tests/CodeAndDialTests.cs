@@ -160,6 +160,17 @@ public class CodeAndDialTests : World
         }
     }
 
+    // Before the mend a matcher left to find its generator in the scene threw at the roll.
+    [Fact]
+    public void ASymbolMatcherWithoutItsGeneratorFindsItAndRollsTheCode()
+    {
+        Host();
+        var pad = Codepad();
+        var controller = Spawn<SymbolCodeMatcher>(s => (s.Display, s.SymbolTextures, s.SymbolDisplayRenderers) = (false, Many(7, () => new Texture2D()), []));
+        Engine.Run(5.1f);
+        Assert.Equal(pad.CodeGenerator.CodeLength, controller.Symbols.Distinct().Count());
+    }
+
     FaultyKnob Knob(int steps, KnobsPuzzleController panel = null, VaultObjective vault = null) => Spawn<FaultyKnob>(k =>
     {
         (k.KnobTurnAmount, k.KnobTrigger) = (steps, Add<InteractTrigger>(k));

@@ -226,13 +226,13 @@ public class ControllerPuzzleTests : World
     }
 
     [Fact]
-    public void EveryWireCanCarryAHazardAndEveryLabelCanBeShown()
+    public void EveryWireCanCarryAHazardAndNoWireTakesTheFirstLabel()
     {
         Host();
-        var panels = Enumerable.Range(0, 12).Select(_ => WirePanel(2, 1, ["A", "B", "C"])).ToList();
+        var panels = Enumerable.Range(0, 12).Select(_ => WirePanel(2, 1, ["No", "A", "B"])).ToList();
         Engine.Run(5.1f);
         Assert.Equal(2, panels.Select(p => p.wires.FindIndex(w => w.HasWire)).Distinct().Count());
-        Assert.Equal(3, panels.SelectMany(p => p.wires.Select(w => w.Label.text)).Distinct().Count());
+        Assert.All(panels, p => Assert.Equal(["A", "B"], p.wires.Select(w => w.Label.text).Order()));
     }
 
     // Switchboard and the Roach King
@@ -291,6 +291,18 @@ public class ControllerPuzzleTests : World
         Assert.StartsWith("attackHose", attacks[6]);
         Engine.Run(4.1f);
         Assert.Equal(8, attacks.Count);
+    }
+
+    // Before the mend a hose on an unlit board counted a spray off, and the king healed.
+    [Fact]
+    public void RoachKingsHoseOnAnUnlitBoardLeavesTheSprayCountAlone()
+    {
+        Host();
+        var (king, _) = KingArena();
+        king.StartEvent();
+        Engine.Run(18 + 13 * 5 + 3);
+        Assert.Equal(0, Get<int>(king, "SpraysActive"));
+        Assert.Equal(100f, Get<float>(king, "Health"));
     }
 
     // Sequence levers and the Citadel

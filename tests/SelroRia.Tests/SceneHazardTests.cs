@@ -89,6 +89,20 @@ public class SceneHazardTests : World
         Assert.Equal([false, false], paintings.Select(p => p.IsPaintingActive));
     }
 
+    // Before the mend the appear sequence ran on after the stop and the painting began to hear.
+    [Fact]
+    public void StopLassoDuringAPaintingsAppearanceLeavesItStopped()
+    {
+        var painting = Gallery(out var controller)[0];
+        Enter(painting);
+        Engine.Run(2);
+        controller.StopLasso();
+        Engine.Run(7);
+        Assert.Equal(1f, Stages(painting)[2]);
+        Assert.Empty(painting.LassoPaintingSfx.PlayedOneShots);
+        Assert.False(painting.CanPaintingHear);
+    }
+
     OldredLantern Lantern(float blinkChance)
     {
         Host();
@@ -144,6 +158,19 @@ public class SceneHazardTests : World
         Engine.Run(0.5f);
         Assert.Equal(0f, light.lightDimmer);
         for (int frame = 0; frame < 500; frame++, Engine.Frame()) Assert.Contains(light.lightDimmer, new[] { 0f, 1f });
+    }
+
+    // Before the mend a second call left two eclipsed cycles running, each phase half as long.
+    [Fact]
+    public void EclipsedLightingCalledAgainRunsOneCycle()
+    {
+        var lantern = Lantern(0f);
+        lantern.SetEclipsedLighting();
+        Engine.Run(1.25f);
+        lantern.SetEclipsedLighting();
+        int dark = 0, longest = 0;
+        for (int frame = 0; frame < 100; frame++, Engine.Frame()) longest = Math.Max(longest, dark = lantern.Lights[0].lightDimmer == 0 ? dark + 1 : 0);
+        Assert.InRange(longest, 24, 26);
     }
 
     MoldSpikes Spikes()

@@ -126,6 +126,18 @@ public class SecondaryObjectiveTests : World
         Assert.True(local == null);
     }
 
+    // Before the mend the controller went on to pick an objective and removed that objective's closed door.
+    [Fact]
+    public void WithSecondariesOffEveryClosedDoorIsShown()
+    {
+        Scene(Entry("Valves", 1), Entry("Wires", 1));
+        SelroRiaPlugin.SecondaryObjectivesEnabled.Value = false;
+        var doors = new[] { Prop("Valves", enableObject: true), Prop("Wires", enableObject: true) };
+        foreach (var door in doors) door.gameObject.SetActive(false);
+        Engine.Run(3f);
+        Assert.All(doors, d => Assert.True(d != null && d.gameObject.activeSelf));
+    }
+
     [Fact]
     public void OnATrialLevelSecondariesStayWhenTheConfigKeepsThem()
     {

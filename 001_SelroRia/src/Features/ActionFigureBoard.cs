@@ -298,7 +298,7 @@ namespace SelroRia.Features
                             DisplayMovesClientRpc(true, false, -2, -2, 0, 0, PreviousHealthA, PreviousHealthB);
                             EndGameServerRpc(1);
                         }
-                        if (PlayerB.isPlayerDead)
+                        else if (PlayerB.isPlayerDead)
                         {
                             PreviousHealthA = FigureA.Health;
                             PreviousHealthB = FigureB.Health;
@@ -1355,6 +1355,8 @@ namespace SelroRia.Features
             else EndGameClientRpc(victoriousPlayer, player, PreviousHealthA, PreviousHealthB, CurrentTrack);
 
             SetMoveInteracts(false, 2);
+            SetStealInteracts(false, 0);
+            SetStealInteracts(false, 1);
             HideAllSpecialTokens();
         }
 

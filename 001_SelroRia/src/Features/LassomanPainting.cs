@@ -39,11 +39,12 @@ namespace SelroRia.Features
         public bool IsPaintingActive = false;
         public bool CanPaintingHear = false;
         public bool IsAttacking = false;
+        private Coroutine AppearCoroutine;
 
         public void MakePaintingActive()
         {
             // Coroutine to do the fading effects
-            StartCoroutine(PaintingAppearEffectCoroutine());
+            AppearCoroutine = StartCoroutine(PaintingAppearEffectCoroutine());
             // Set at once, but hearing starts only after the eight-second appear sequence sets
             // CanPaintingHear.
             IsPaintingActive = true;
@@ -51,6 +52,7 @@ namespace SelroRia.Features
 
         public void MakePaintingInactive()
         {
+            StopCoroutine(AppearCoroutine);
             PaintingStage3.MakeVisible();
 
             CanPaintingHear = false;

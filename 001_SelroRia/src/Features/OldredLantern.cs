@@ -177,7 +177,7 @@ namespace SelroRia.Features
             }
 
             if (flickerThisTime)
-                StartCoroutine(EclipsedLightCoroutine());
+                LightCoroutine = StartCoroutine(EclipsedLightCoroutine());
 
             yield return null;
         }

@@ -221,7 +221,8 @@ namespace SelroRia.Features
         {
             FindAllObjectivePrefabs();
 
-            if (IsServer)
+            // Once the controller has despawned itself, no objective is picked.
+            if (IsServer && IsSpawned)
             {
                 int computedObjective = UnityEngine.Random.Range(0, ObjectiveEntries.Count);
 

@@ -185,10 +185,12 @@ namespace SelroRia.Features
             }
             else
             {
-                // The count changes even if that spray was already in the requested state, so
-                // repeated calls can push it out of the 0 to Puzzles.Count range.
-                if (enable) { SprayEnabled(1); }
-                else { SprayEnabled(-1); }
+                // The count changes only when that spray's state actually changes.
+                if (Puzzles[spray].Completed != enable)
+                {
+                    if (enable) { SprayEnabled(1); }
+                    else { SprayEnabled(-1); }
+                }
                 Puzzles[spray].SetPuzzleState(enable, true);
             }
         }

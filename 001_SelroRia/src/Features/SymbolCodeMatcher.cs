@@ -44,6 +44,8 @@ internal class SymbolCodeMatcher : NetworkBehaviour
         if (CodeGenerator == null)
         {
             CodeGenerator = FindObjectOfType<CodeGenerator>();
+            // Awake could not size Symbols without the generator, so it is sized here.
+            if (!Display) Symbols = new int[CodeGenerator.CodeLength];
         }
 
         // Only the non-display instance starts the puzzle, after a five second delay, so one

@@ -62,9 +62,10 @@ namespace SelroRia.Features
                 while (!check)
                 {
                     randLabel = UnityEngine.Random.Range(0, Labels.Count);
-                    // The check is against the wires already assigned, so labels stay distinct and
-                    // Labels needs at least Wires.Count entries.
-                    if (!WireLabelIds.Take(i).Contains(randLabel)) { check = true; }
+                    // The check is against the whole array, still zero-filled for wires not yet
+                    // assigned. Index 0 can therefore never be picked, and Labels needs at least
+                    // Wires.Count + 1 entries.
+                    if (!WireLabelIds.Contains(randLabel)) { check = true; }
                 }
                 WireLabelIds[i] = randLabel;
             }
@@ -76,8 +77,8 @@ namespace SelroRia.Features
                 while (!check)
                 {
                     rand = UnityEngine.Random.Range(0, Wires.Count);
-                    // Likewise each hazard gets a distinct wire. Hazards.Count must not exceed
-                    // Wires.Count or the loop never ends.
+                    // The check is against the hazards already assigned, so each gets a distinct
+                    // wire. Hazards.Count must not exceed Wires.Count or the loop never ends.
                     if (!WireHazardIds.Take(i).Contains(rand)) { check = true; }
                 }
                 WireHazardIds[i] = rand;
