@@ -212,6 +212,16 @@ public class FoundationTests : World
     }
 
     [Fact]
+    public void HostLimiterRunsItsEventOnTheHost()
+    {
+        Host();
+        var log = new List<string>();
+        var limiter = Spawn<HostLimiter>(h => h.HostEvent = Counting(log, "host"));
+        Press(Trigger(limiter.TryInvokeEvent));
+        Assert.Equal(["host"], log);
+    }
+
+    [Fact]
     public void GlobalNetworkEventRunsEveryInstancesEvents()
     {
         Host();

@@ -113,7 +113,11 @@ public class GrowthTests : ItemWorld
         Engine.Run(2.3f);
         growth.DestroyPlantAtPosition(new Vector3(3f, 0f, 0f));
         Engine.Run(4f);
-        Assert.Empty(plants.Batches[0]);
+        // The growth spreads a new plant in reach, and the sprinkler goes on to it.
+        plants.Batches[0].Add(Plant(new Vector3(-3f, 0f, 0f), 9f));
+        plants.batchedPositions.Add(new Vector3(-3f, 0f, 0f));
+        Engine.Run(0.3f);
+        Assert.Equal(new[] { 8.64f }, Scales(plants));
     }
 
     [Fact]

@@ -516,6 +516,8 @@ public class ProgressTests : World
             return spots.FindIndex(s => s != null);
         }
         int first = Kept();
+        Assert.Equal(new System.Random(Save.GetTriangulationSpotSeed()).Next(0, 8), first);
+        Assert.NotEqual(0, first);
         SaveAndLoad();
         UnityEngine.Random.InitState(99);
         Assert.Equal(first, Kept());

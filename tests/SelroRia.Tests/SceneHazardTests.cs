@@ -249,7 +249,7 @@ public class SceneHazardTests : World
         }
         Assert.Equal(4096u, floor.renderingLayerMask & 4096u);
 
-        UnityEngine.Object.Destroy(spawner.gameObject);
+        UnityEngine.Object.Destroy(spawner);
         Assert.All(spikes, s => Assert.True(s == null));
         Assert.DoesNotContain(NetworkManager.Singleton.SpawnManager.SpawnedObjects.Values, o => spikes.Contains(o));
     }
