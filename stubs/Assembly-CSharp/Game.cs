@@ -161,7 +161,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool grabbable = true;
     public bool isInFactory = true;
     public bool isInElevator;
-    public int scrapValue;
     public int floorYRot;
 
     public virtual void Start() { }

@@ -27,8 +27,8 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal string state;
-        public bool IsName(string name) => state == name;
+        // The stand-in plays no animation states, so no state name matches.
+        public bool IsName(string name) => false;
     }
 
     public class Animator : Behaviour
@@ -42,8 +42,7 @@ namespace UnityEngine
         public void SetInteger(string name, int value) => Parameters[name] = value;
         public int GetInteger(string name) => Parameters.TryGetValue(name, out var v) && v is int i ? i : 0;
         public void SetTrigger(string name) { Parameters[name] = true; Triggers.Add(name); }
-        public string CurrentState;
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { state = CurrentState };
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo();
     }
 
     public class Texture : Object { }

@@ -16,29 +16,17 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool Quiet = true;
-        public static void Log(object message) { if (!Quiet) Console.WriteLine(message); }
-        public static void LogError(object message) => Log(message);
+        public static void Log(object message) { }
+        public static void LogError(object message) { }
     }
 
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed class WaitUntil
-    {
-        internal readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-    }
-    public sealed class WaitWhile
-    {
-        internal readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-    }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour owner;
         internal readonly IEnumerator root;
@@ -229,8 +217,6 @@ namespace UnityEngine
             return c.waitingOn switch
             {
                 WaitForSeconds => Now >= c.resumeAt - 1e-6,
-                WaitUntil u => u.predicate(),
-                WaitWhile w => !w.predicate(),
                 Coroutine inner => inner.Finished,
                 _ => true,
             };
@@ -252,8 +238,6 @@ namespace UnityEngine
                 if (current is IEnumerator nested) { c.stack.Push(nested); continue; }
                 c.waitingOn = current;
                 if (current is WaitForSeconds w) c.resumeAt = Now + w.seconds;
-                if (current is WaitUntil u && u.predicate()) continue;
-                if (current is WaitWhile ww && !ww.predicate()) continue;
                 return;
             }
         }
