@@ -39,5 +39,7 @@ Console.WriteLine($"Hosted round started; save {(existed ? "loaded" : "new")}: {
 Console.WriteLine($"  triangulation seed {save.GetTriangulationSpotSeed()}, crash day {save.GetCrashDay()}, days passed {save.GetDaysPassed()}, ship state {save.GetShipState()}");
 Console.WriteLine($"  tickets inserted [{string.Join(", ", Enumerable.Range(0, 5).Select(save.GetTicketInserted))}], moons visited [{string.Join(", ", save.GetVisitedMoonsList())}]");
 
+// The round ends: the ship is back in orbit, where the game saves.
+StartOfRound.Instance.inShipPhase = true;
 network.SaveGameValues();
 Console.WriteLine($"Game saved; mod save written at {File.GetLastWriteTime(save.FilePath):HH:mm:ss}");

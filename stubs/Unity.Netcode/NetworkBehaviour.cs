@@ -62,8 +62,10 @@ namespace Unity.Netcode
     public enum __RpcExecStage { None = 0, Server = 1, Client = 2, Execute = Client }
 
     public struct __RpcParams { }
-    public struct ServerRpcParams { }
-    public struct ClientRpcParams { }
+    public struct ServerRpcParams { public ServerRpcReceiveParams Receive; }
+    public struct ServerRpcReceiveParams { public ulong SenderClientId; }
+    public struct ClientRpcParams { public ClientRpcSendParams Send; }
+    public struct ClientRpcSendParams { public IReadOnlyList<ulong> TargetClientIds; }
     public enum RpcDelivery { Reliable }
     public enum SendTo { NotMe }
 

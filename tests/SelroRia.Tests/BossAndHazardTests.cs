@@ -182,7 +182,9 @@ public class BossAndHazardTests : World
         Assert.Equal(["death"], log);
         int count = triggers.Count;
         Engine.Run(30);
+        cadaver.HurtMonstrocity(); // a hit reported after the death
         Assert.Equal(count, triggers.Count);
+        Assert.Equal(["death"], log);
     }
 
     [Fact]
@@ -397,11 +399,12 @@ public class BossAndHazardTests : World
         Engine.Run(0.2f);
         Assert.Single(log, "flash");
         Assert.True(bomb.FlashLight.enabled);
-        Assert.Same(bomb.LightOnMat, bomb.LightMesh.material);
+        var body = bomb.LightMesh.materials[0];
+        Assert.Same(bomb.LightOnMat, bomb.LightMesh.materials[1]);
         Assert.Contains(bomb.OutsideBleep, bomb.OutsideAudio.PlayedOneShots);
         Engine.Run(0.5f);
         Assert.False(bomb.FlashLight.enabled);
-        Assert.Same(bomb.LightOffMat, bomb.LightMesh.material);
+        Assert.Equal([body, bomb.LightOffMat], bomb.LightMesh.materials);
     }
 
     ProximityBomb NewProximityBomb(CoreHeaterBomb core, List<string> log) => Spawn<ProximityBomb>(p =>

@@ -206,6 +206,10 @@ public class CodeAndDialTests : World
         Host();
         var panel = Panel();
         Engine.Run(5.1f);
+        panel.Knobs[0].IncreaseKnob();
+        var rolled = panel.Knobs.Select(k => (k.KnobState, k.CorrectKnobState)).ToList();
+        foreach (var k in panel.Knobs) Call(k, "SetKnobValues"); // another peer's request, five seconds after its Awake
+        Assert.Equal(rolled, panel.Knobs.Select(k => (k.KnobState, k.CorrectKnobState)));
         var faulty = Assert.Single(panel.Knobs, k => k.Faulty);
         Solve(panel);
         Assert.Equal("zap", Played(faulty, "KnobSfx").Last().name);
@@ -279,7 +283,7 @@ public class CodeAndDialTests : World
         TurnTo(vault.BigKnob, vault.BigKnob.CorrectKnobState);
         Assert.True(spam.CanFinish);
 
-        Press(spam, spam.SpamAmount + 1);
+        Press(spam, spam.SpamAmount);
         Assert.Equal(new[] { "open" }, vault.VaultAnimator.Triggers);
         Assert.Equal("open", vault.VaultAudio.PlayedOneShots.Single().name);
         Assert.All(vault.Knobs.Append(vault.BigKnob), k => Assert.False(k.KnobTrigger.interactable));
@@ -305,7 +309,7 @@ public class CodeAndDialTests : World
     {
         Host();
         var spam = Spam(true);
-        Press(spam, spam.SpamAmount + 1);
+        Press(spam, spam.SpamAmount);
         Assert.Equal(new[] { "host", "client" }, log);
         Assert.Equal("success", spam.SpamObjectiveSfx.PlayedOneShots.Single().name);
         Assert.True(spam.FinishParticles.isPlaying);
@@ -321,7 +325,7 @@ public class CodeAndDialTests : World
     {
         Host();
         var spam = Spam(false);
-        Press(spam, spam.SpamAmount + 1);
+        Press(spam, spam.SpamAmount);
         Assert.Equal("fail", spam.SpamObjectiveSfx.PlayedOneShots.Single().name);
         Assert.False(spam.PressTrigger.interactable);
         Assert.False(spam.CanPress);
@@ -331,7 +335,7 @@ public class CodeAndDialTests : World
         spam.CanFinish = true;
         spam.PressIncrease();
         Assert.Empty(log);
-        Press(spam, spam.SpamAmount);
+        Press(spam, spam.SpamAmount - 1);
         Assert.Equal(new[] { "host", "client" }, log);
     }
 
@@ -360,6 +364,8 @@ public class CodeAndDialTests : World
         Assert.Equal((0f, 0f), (a.volume, b.volume));
         Assert.Equal("done", Played(radio, "RadioSfx").Last().name);
         Assert.False(Get<BoxCollider>(radio, "InteractColliderDial").enabled);
+        radio.ConfirmState(); // a confirm that arrives after the completion
+        Assert.Equal(new[] { "radio" }, log);
     }
 
     [Fact]

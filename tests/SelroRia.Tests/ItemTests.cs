@@ -219,7 +219,7 @@ public class ItemTests : ItemWorld
             : Hud.flashFilter == 1f ? "flash"
             : Hud.LastStatusEffect?.Contains("PLASTIC") == true ? "clown"
             : vomits > 0 ? "vomit"
-            : Player.health > 92 ? "heals" : "nothing";
+            : Player.health > 92 ? "heals" : Player.health < 92 ? "hurts" : "nothing";
     }
 
     [Theory]
@@ -228,11 +228,13 @@ public class ItemTests : ItemWorld
     [InlineData("IsMilk,IsMilkshake,IsClown", false, "flash")]
     [InlineData("IsMilkshake,IsClown", true, "vomit")]
     [InlineData("IsClown", true, "clown")]
-    [InlineData("", false, "heals")] // the unsteadying glass tops up 8 a sip
-    public void GlassKindDecidesTheDrinkersEffectInTheCodesOrder(string kind, bool sane, string effect)
+    [InlineData("", false, "hurts")] // the unsteadying glass hurts above 90
+    [InlineData("", false, "heals", "0")] // and tops up 8 a sip for its listed id
+    public void GlassKindDecidesTheDrinkersEffectInTheCodesOrder(string kind, bool sane, string effect, string boogerId = null)
     {
         Round();
         var g = Grab(NewGlass(kind, sane));
+        g.BoogerId = boogerId;
         Player.health = 92;
         g.ItemActivate(true, true);
         Engine.Run(2.9f);
@@ -258,6 +260,23 @@ public class ItemTests : ItemWorld
         Assert.Equal(0f, Hud.cadaverFilter);
         var refill = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Single(o => o.IsSpawned && o is not GlassOfWaterItem);
         Assert.Equal(Vector3.up, refill.transform.position);
+        Assert.Empty(g.PlayersBloodSequence);
+    }
+
+    [Fact]
+    public void AnotherDrinkersBloodSequenceEndsAtTheirDeathHereToo()
+    {
+        Round();
+        var other = NewPlayer(1);
+        other.playerBodyAnimator = Add<Animator>(other);
+        var g = Grab(NewGlass("IsBlood"), other);
+        g.ItemActivate(true, true);
+        Engine.Run(2.9f);
+        g.ItemActivate(false, false);
+        Engine.Run(80f);
+        other.health = 5;
+        Engine.Run(30f);
+        Assert.True(other.isPlayerDead);
         Assert.Empty(g.PlayersBloodSequence);
     }
 
@@ -342,17 +361,18 @@ public class ItemTests : ItemWorld
     }
 
     [Theory]
-    [InlineData(false, false)]
-    [InlineData(true, true)] // once on, a DIY emitter ignores every toggle and pocketing: it burns its one fuel load
-    public void DiyEmitterIsSingleUse(bool diy, bool stillOn)
+    [InlineData(false, true)]
+    [InlineData(true, false)] // a used DIY emitter switches off but never on again
+    public void DiyEmitterIsSingleUse(bool diy, bool onAgain)
     {
         Round();
         var e = Grab(NewEmitter(diy: diy));
         Use(e);
         Use(e);
         Use(e);
+        Assert.Equal(onAgain, Running(e));
         e.PocketItem();
-        Assert.Equal(stillOn, Running(e));
+        Assert.False(Running(e));
     }
 
     // ---- Plushie ----

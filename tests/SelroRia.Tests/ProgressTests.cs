@@ -24,9 +24,10 @@ public class ProgressTests : World
     static readonly Color Red = new(1f, 0f, 0f, 1f);
     static readonly Type[] PartTypes = [typeof(Animator), typeof(AudioSource), typeof(MeshRenderer), typeof(BoxCollider), typeof(Canvas), typeof(InteractTrigger), typeof(JMessageLogger)];
 
-    /// <summary>The game saves (or resets it for a new game); a later round's StartOfRound starts on the host and its patched load reads the save afresh.</summary>
+    /// <summary>Back in orbit the game saves (or resets it for a new game); a later round's StartOfRound starts on the host and its patched load reads the save afresh.</summary>
     void SaveAndLoad(bool newGame = false)
     {
+        StartOfRound.Instance.inShipPhase = true;
         if (newGame) GameNetworkManager.Instance.ResetSavedGameValues();
         else GameNetworkManager.Instance.SaveGameValues();
         SelroRiaPlugin.CurrentSave = null;

@@ -83,6 +83,9 @@ public class SaveHookTests : World
         Assert.False(save.GetTicketInserted(3));
         save.SetTicketInserted(3);
         GameNetworkManager.Instance.SaveGameValues();
+        Assert.False(File.Exists(save.FilePath)); // landed: the game saves only in orbit
+        StartOfRound.Instance.inShipPhase = true;
+        GameNetworkManager.Instance.SaveGameValues();
 
         Engine.Reset();
         SelroRiaPlugin.CurrentSave = null;
@@ -114,6 +117,9 @@ public class SaveHookTests : World
         GameNetworkManager.Instance.ResetSavedGameValues();
         Assert.False(SelroRiaPlugin.CurrentSave.GetTicketInserted(0));
         Assert.True(File.Exists(SelroRiaPlugin.CurrentSave.FilePath));
+
+        SelroRiaPlugin.CurrentSave = null; // the host resets before any save is loaded
+        GameNetworkManager.Instance.ResetSavedGameValues();
     }
 }
 

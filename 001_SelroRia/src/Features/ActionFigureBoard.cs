@@ -367,14 +367,14 @@ namespace SelroRia.Features
 
             if (FigureItemA != null)
             {
-                FigureItemA.GrabbableObject.floorYRot = 180;
+                FigureItemA.GrabbableObject.floorYRot = 0;
                 FigureItemA.gameObject.transform.eulerAngles = FigurePositionA.transform.eulerAngles;
                 FigureItemA.gameObject.transform.position = FigurePositionA.transform.position;
             }
 
             if (FigureItemB != null)
             {
-                FigureItemB.GrabbableObject.floorYRot = 0;
+                FigureItemB.GrabbableObject.floorYRot = 180;
                 FigureItemB.gameObject.transform.eulerAngles = FigurePositionB.transform.eulerAngles;
                 FigureItemB.gameObject.transform.position = FigurePositionB.transform.position;
             }
@@ -1772,10 +1772,10 @@ namespace SelroRia.Features
                         {
                             Quaternion startRotation = CardTransformsA[i].rotation;
                             Vector3 currentEulerAngles = CardTransformsA[i].rotation.eulerAngles;
-                            // rotation.z here is a quaternion component, not an angle. The
-                            // rotation already reached is compared exactly, which skips flipping
-                            // cards that are already flipped.
-                            Quaternion endRotation = Quaternion.Euler(currentEulerAngles.x, currentEulerAngles.y, CardTransformsA[i].rotation.z + 180f);
+                            // The card turns half a circle about z. The rotation already reached
+                            // is compared exactly, which skips flipping cards that are already
+                            // flipped.
+                            Quaternion endRotation = Quaternion.Euler(currentEulerAngles.x, currentEulerAngles.y, currentEulerAngles.z + 180f);
                             Vector3 cardPosition = CardTransformsA[i].position;
                             Vector3 cardHeightIncrease = new Vector3(0, 0.25f, 0);
                             if (CardsA[i].transform.rotation != endRotation)
@@ -1817,7 +1817,7 @@ namespace SelroRia.Features
                             Quaternion startRotation = CardTransformsB[i].rotation;
 
                             Vector3 currentEulerAngles = CardTransformsB[i].rotation.eulerAngles;
-                            Quaternion endRotation = Quaternion.Euler(currentEulerAngles.x, currentEulerAngles.y, CardTransformsB[i].rotation.z + 180f);
+                            Quaternion endRotation = Quaternion.Euler(currentEulerAngles.x, currentEulerAngles.y, currentEulerAngles.z + 180f);
                             Vector3 cardPosition = CardTransformsB[i].position;
                             Vector3 cardHeightIncrease = new Vector3(0, 0.25f, 0);
                             if (CardsB[i].transform.rotation != endRotation)

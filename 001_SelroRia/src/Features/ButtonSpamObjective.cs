@@ -77,10 +77,10 @@ namespace SelroRia.Features
             }
             else
             {
-                // Finishing takes one press after the count reaches SpamAmount, so with 20 it
-                // takes 21 presses.
-                if (TimesPressed < SpamAmount) TimesPressed += 1;
-                else
+                // The press that brings the count to SpamAmount finishes, so with 20 it takes 20
+                // presses.
+                TimesPressed += 1;
+                if (TimesPressed >= SpamAmount)
                 {
                     finished = true;
                 }

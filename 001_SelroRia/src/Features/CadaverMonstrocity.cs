@@ -284,8 +284,8 @@ class CadaverMonstrocity : NetworkBehaviour
         }
 
         // Checked even if the hit was ignored, so death is broadcast as soon as health is zero or
-        // less.
-        if (Health <= 0)
+        // less, and only once.
+        if (Health <= 0 && !Dead)
         {
             HurtMonstrocityClientRpc(true);
             // Setting Dead stops the Update loop so no further attacks are started.

@@ -142,9 +142,13 @@ namespace SelroRia.Features
             FlashLight.enabled = true;
             OutsideAudio.PlayOneShot(OutsideBleep);
             InsideAudio.PlayOneShot(InsideBleep);
-            LightMesh.material = LightOnMat;
+            // Slot 1 is the light, as in the explosion below.
+            Material[] lightMaterials = LightMesh.materials;
+            lightMaterials[1] = LightOnMat;
+            LightMesh.materials = lightMaterials;
             yield return new WaitForSeconds(0.5f);
-            LightMesh.material = LightOffMat;
+            lightMaterials[1] = LightOffMat;
+            LightMesh.materials = lightMaterials;
             FlashLight.enabled = false;
 
             yield break;

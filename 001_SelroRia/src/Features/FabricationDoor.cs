@@ -29,8 +29,11 @@ namespace SelroRia.Features {
         }
 
         [ServerRpc(RequireOwnership = false)]
-        void NotifyServerRpc() {
+        void NotifyServerRpc(ServerRpcParams serverRpcParams = default) {
             PlayersLoaded++;
+            // A player who reports after the door was opened gets the open call too.
+            if (DoorState == 1)
+                OpenDoorClientRpc(new ClientRpcParams { Send = new ClientRpcSendParams { TargetClientIds = [serverRpcParams.Receive.SenderClientId] } });
         }
 
         private IEnumerator WaitForPlayersCoroutine()
@@ -69,7 +72,7 @@ namespace SelroRia.Features {
         }
 
         [ClientRpc]
-        void OpenDoorClientRpc()
+        void OpenDoorClientRpc(ClientRpcParams clientRpcParams = default)
         {
             DoorAnimator.SetTrigger("open");
             DoorSfx.PlayOneShot(KeyUseSfx);

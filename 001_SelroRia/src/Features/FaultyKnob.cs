@@ -38,13 +38,15 @@ namespace SelroRia.Features
         void Awake()
         {
             // Knob values are rolled five seconds after Awake, so all clients receive the first
-            // ClientRpc.
+            // ClientRpc. Every peer asks; only the first request rolls.
             StartCoroutine(DelayCoroutine());
         }
 
         [ServerRpc(RequireOwnership = false)]
         void SetKnobValuesServerRpc()
         {
+            // Later requests get the values already rolled, so progress is kept.
+            if (IsKnobSet) { SetknobValueClientRpc(KnobState, CorrectKnobState, IsCorrect); return; }
             // Random.Range with ints excludes the max, so both values fall in 0..KnobTurnAmount-1.
             int Value = UnityEngine.Random.Range(0, KnobTurnAmount);
             int CorrectValue = UnityEngine.Random.Range(0, KnobTurnAmount);

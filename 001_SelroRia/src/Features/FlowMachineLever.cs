@@ -147,6 +147,8 @@ namespace SelroRia.Features
         void MoveLeverServerRpc(int leverChange, bool moveDown)
         {
             if (NetworkManager == null || !NetworkManager.IsListening) return;
+            // A disabled or finished lever stays put, whatever a client still sends.
+            if (Disabled || Completed) return;
             // The step is limited to one position, because the RPC accepts calls from any client.
             if (leverChange != -1 && leverChange != 1) return;
 

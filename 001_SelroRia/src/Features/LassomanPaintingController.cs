@@ -101,7 +101,7 @@ internal class LassomanPaintingController : NetworkBehaviour
     #endregion
 
     #region Attack
-    [ServerRpc]
+    [ServerRpc(RequireOwnership = false)]
     public void PaintingAttackServerRpc(int id)
     {
         if (NetworkManager == null || !NetworkManager.IsListening) { return; }
@@ -130,17 +130,17 @@ internal class LassomanPaintingController : NetworkBehaviour
     }
 
     #region Stop Lasso
-    [ServerRpc]
+    [ServerRpc(RequireOwnership = false)]
     private void StopLassoServerRpc()
     {
         if (NetworkManager == null || !NetworkManager.IsListening) { return; }
         if (IsServer || IsHost)
         {
-            if (ActivePainting == null) return;
-
-            // Switching is locked before clearing the active painting so a later ping cannot
+            // Switching is locked first, even with no active painting, so a later ping cannot
             // activate a new one.
             CanSwitchPainting = false;
+            if (ActivePainting == null) return;
+
             int activeId = ActivePainting.ID;
             ActivePainting = null;
 

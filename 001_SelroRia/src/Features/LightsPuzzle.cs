@@ -123,7 +123,7 @@ public class LightsPuzzle : NetworkBehaviour
         if (HasFinished) return;
 
         bool hasFinished = true;
-        for (int i = 0; i < LampSwitches.Count; i++)
+        for (int i = 0; i < Lights.Count; i++)
         {
             // A light counts as solved when its switch position equals the light's rolled status.
             if (LightStatuses[i] != LampSwitches[Lights[i].connectedId].Switch)

@@ -138,8 +138,6 @@ namespace SelroRia.Features
                     // Clearing the flag stops Update from ever running the curse again, so stage 3
                     // fires once.
                     CurseActivated = false;
-                    // Only the owner may call a default ServerRpc; a cursed player who does not
-                    // own the medallion would be refused.
                     SpawnEnemyServerRpc();
                     int num6 = Random.Range(0, CursedMessagesSpawned.Count);
                     CurseAudioSource.PlayOneShot(CurseAudioClipsB[num2]);
@@ -168,7 +166,7 @@ namespace SelroRia.Features
             }
         }
 
-        [ServerRpc]
+        [ServerRpc(RequireOwnership = false)]
         void SpawnEnemyServerRpc()
         {
             FinalCurseStageEvent.Invoke();

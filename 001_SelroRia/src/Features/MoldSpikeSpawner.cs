@@ -82,7 +82,7 @@ namespace SelroRia.Features
         {
             foreach (NetworkObject obj in nObjects)
             {
-                obj.Despawn();
+                if (obj != null && obj.IsSpawned) obj.Despawn();
             }
         }
     }

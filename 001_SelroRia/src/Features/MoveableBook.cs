@@ -7,7 +7,7 @@ namespace SelroRia.Features
     /// Pull-out book in the book puzzle; the server records the pull and tells every client to
     /// animate it.
     /// </summary>
-    internal class MoveableBook : MonoBehaviour
+    internal class MoveableBook : NetworkBehaviour
     {
         public BookPuzzleController Controller;
         public Animator BookAnimator;

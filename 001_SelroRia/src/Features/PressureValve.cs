@@ -60,14 +60,14 @@ internal class PressureValve : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void TurnValveServerRpc(bool left)
     {
-        // A right turn below 2 raises the state and subtracts ValveValue; any other request lowers
-        // the state and adds it if above 0.
+        // A right turn below 2 raises the state and subtracts ValveValue; a left turn above 0
+        // lowers the state and adds it. A turn past either end does nothing.
         if (!left && ValveState < 2)
         {
             ValveState++;
             Controller.AddValue(false, ValveValue);
         }
-        else if (ValveState > 0)
+        else if (left && ValveState > 0)
         {
             ValveState--;
             Controller.AddValue(true, ValveValue);

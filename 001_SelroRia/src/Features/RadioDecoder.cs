@@ -50,11 +50,13 @@ namespace SelroRia.Features
         private float RadioPitchB = 1f;
         private int DialState = 0;
         private int CorrectDialState = 0;
+        private bool ValuesSet = false;
+        private bool Completed = false;
 
         private void Awake()
         {
             // Values are picked five seconds after Awake. Every instance, including clients, sends
-            // the ServerRpc, so the server may re-roll the values once per client.
+            // the ServerRpc; only the first request rolls them.
             StartCoroutine(DelayCoroutine());
             return;
         }
@@ -62,6 +64,9 @@ namespace SelroRia.Features
         [ServerRpc(RequireOwnership = false)]
         private void SetRadioValuesServerRpc()
         {
+            // Later requests get the values already rolled, so the dial progress is kept.
+            if (ValuesSet) { SetRadioValuesClientRpc(DialState, CorrectDialState); return; }
+            ValuesSet = true;
             // Exclusive upper bound, so 0 to 11. The start can already equal the target.
             int DialStateL = UnityEngine.Random.Range(0, 12);
             int CorrectDialStateL = UnityEngine.Random.Range(0, 12);
@@ -138,10 +143,11 @@ namespace SelroRia.Features
         [ServerRpc(RequireOwnership = false)]
         private void CompleteRadioTaskServerRpc()
         {
-            // A wrong confirm does nothing and gives no feedback. Nothing blocks a second
-            // successful confirm from firing the host event again.
-            if (DialState == CorrectDialState)
+            // A wrong confirm does nothing and gives no feedback. A second successful confirm
+            // does nothing either, so the host event fires once.
+            if (DialState == CorrectDialState && !Completed)
             {
+                Completed = true;
                 CompletionHostEvent.Invoke();
                 CompleteRadioTaskClientRpc();
             }

@@ -72,7 +72,7 @@ namespace SelroRia.Features
         /// <summary>
         /// Uses the server's weights, so only the server's timing matters.
         /// </summary>
-        [ServerRpc]
+        [ServerRpc(RequireOwnership = false)]
         private void CheckCurrentValuesServerRpc()
         {
             int[] values = [BadValueCurrent, MidValueCurrent, GodValueCurrent];

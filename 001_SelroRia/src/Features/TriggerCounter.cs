@@ -40,6 +40,8 @@ namespace SelroRia.Features
         [ServerRpc(RequireOwnership = false)]
         void IncreaseInteractServerRpc()
         {
+            // Presses after the last entry have no entry to run.
+            if (TriggeredAmount >= InteractEntries.Count) return;
             // Computed before the increment: the press that reaches Count disables the trigger.
             bool disableTrigger = (TriggeredAmount + 1) >= InteractEntries.Count;
 

@@ -244,7 +244,7 @@ namespace SelroRia.Items
                         else
                         {
                             // SteamId for testing
-                            string steamId = PreviousPlayerController.playerSteamId.ToString();
+                            string steamId = BoogerId;
 
                             // Instant refill for the user "Lobby Host"
                             if (PreviousPlayerController.playerSteamId.ToString() == steamId)
@@ -459,7 +459,7 @@ namespace SelroRia.Items
                 if (Player.health > 0)
                     Player.DamagePlayer(12, true, true, CauseOfDeath.Crushing);
                 else
-                    yield break;
+                    break;
 
                 if (GameNetworkManager.Instance.localPlayerController == Player)
                 {
@@ -525,8 +525,8 @@ namespace SelroRia.Items
                 if (Player.health > 0)
                     Player.DamagePlayer(3, true, true, CauseOfDeath.Inertia);
 
-                // Only the local client removes the player and stops here. Other clients keep
-                // running until their own health check fails.
+                // Only the local client clears its filter; every client removes the player and
+                // stops here.
                 if (Player.isPlayerDead)
                 {
                     if (GameNetworkManager.Instance.localPlayerController == Player)
@@ -534,9 +534,9 @@ namespace SelroRia.Items
                         HUDManager.Instance.cadaverFilter = 0f;
                         bloodFilter = 0f;
                         playerBloodFilter = 0f;
-                        PlayersBloodSequence.Remove(Player);
-                        yield break;
                     }
+                    PlayersBloodSequence.Remove(Player);
+                    yield break;
                 }
             }
             if (GameNetworkManager.Instance.localPlayerController == Player)
@@ -573,9 +573,9 @@ namespace SelroRia.Items
                             HUDManager.Instance.cadaverFilter = 0f;
                             bloodFilter = 0f;
                             playerBloodFilter = 0f;
-                            PlayersBloodSequence.Remove(Player);
-                            yield break;
                         }
+                        PlayersBloodSequence.Remove(Player);
+                        yield break;
                     }
                 }
                 else
@@ -585,6 +585,7 @@ namespace SelroRia.Items
                         playerBloodFilter = 0f;
                         bloodFilter = 0f;
                     }
+                    PlayersBloodSequence.Remove(Player);
                     yield break;
                 }
             }

@@ -137,8 +137,8 @@ namespace SelroRia.Items
         }
 
         /// <summary>
-        /// Both guards return before anything changes, so a spent emitter or a used DIY emitter
-        /// ignores every toggle.
+        /// Both guards return before anything changes, so a spent emitter ignores every toggle and a
+        /// used DIY emitter can only be switched off.
         /// </summary>
         public void EnableEmitter(bool enable)
         {
@@ -146,7 +146,7 @@ namespace SelroRia.Items
             if (RunOutOfFuel) return;
 
             // Don't reenable if DIY Emitter has been used once
-            if (DiyUsed) return;
+            if (DiyUsed && enable) return;
 
             EmitterAnimator.SetBool("enabled", enable);
             SporeEmitterEnabled = enable;

@@ -71,9 +71,9 @@ namespace SelroRia.Items
                         playerHeldBy.health++;
                     }
                     // Clears the critical-injury state once health reaches at least 20.
-                    if(GameNetworkManager.Instance.localPlayerController.health >= 20)
+                    if(playerHeldBy.health >= 20)
                     {
-                        GameNetworkManager.Instance.localPlayerController.MakeCriticallyInjured(false);
+                        playerHeldBy.MakeCriticallyInjured(false);
                     }
                 }
             }

@@ -26,8 +26,8 @@ namespace SelroRia.Patches
         [HarmonyPrefix]
         internal static void SaveFile(GameNetworkManager __instance)
         {
-            // Only saves as host, or while the ship is in orbit when save data exists.
-            if(__instance.isHostingGame || (SelroRiaPlugin.CurrentSave != null && StartOfRound.Instance.inShipPhase) )
+            // Only saves as host, while the ship is in orbit and save data exists.
+            if(__instance.isHostingGame && (SelroRiaPlugin.CurrentSave != null && StartOfRound.Instance.inShipPhase) )
             {
                 SelroRiaPlugin.CurrentSave.Save();
             }
@@ -39,7 +39,7 @@ namespace SelroRia.Patches
         {
             // Reset runs before the game wipes its own values so the mod data is rewritten in the
             // same pass.
-            if (__instance.isHostingGame || SelroRiaPlugin.CurrentSave != null)
+            if (__instance.isHostingGame && SelroRiaPlugin.CurrentSave != null)
             {
                 SelroRiaPlugin.CurrentSave.Reset();
             }
