@@ -120,10 +120,10 @@ namespace DilapidatedManor.Features
             while (counter < duration)
             {
                 counter += Time.deltaTime;
-                float currentFloor = ElevatorCurve.Evaluate(counter / duration);
+                float lerpCurved = ElevatorCurve.Evaluate(counter / duration);
 
 
-                ElevatorHeight = Vector3.Lerp(tStart, tEnd, currentFloor);
+                ElevatorHeight = Vector3.Lerp(tStart, tEnd, lerpCurved);
                 Elevator.transform.position = ElevatorHeight;
 
                 yield return 0f;
