@@ -509,7 +509,7 @@ namespace SelroRia.Features
 
             JustPlacedTimer = 0.5f;
 
-            Vector3 PlacePosition = Vector3.zero;
+            Vector3 PlacePosition;
 
             if (figureId == 0)
             {
@@ -841,8 +841,8 @@ namespace SelroRia.Features
             bool sameController = LocalPlayerAid == LocalPlayerBid;
             bool AisLocal = false;
             bool BisLocal = false;
-            bool blindedAisLocal = blindedA > 0;
-            bool blindedBisLocal = blindedB > 0;
+            bool AisBlinded = blindedA > 0;
+            bool BisBlinded = blindedB > 0;
 
             if (!sameController)
             {
@@ -889,7 +889,7 @@ namespace SelroRia.Features
                 }
                 // A blinded player sees their own cards as blind textures too, and the hover text
                 // hides what each card is.
-                if (blindedAisLocal)
+                if (AisBlinded)
                 {
                     RenderersA[i].material.SetTexture("_UnlitColorMap", AttackBlindedTexture);
                     if (!BisLocal) MoveTriggersA[i].hoverTip = "Play ??? : [E]";
@@ -919,7 +919,7 @@ namespace SelroRia.Features
                 {
                     CardRevealRenderersA[i].material.SetTexture("_UnlitColorMap", Moves[playerMovesB[i]].CardImage);
                 }
-                if (blindedBisLocal)
+                if (BisBlinded)
                 {
                     RenderersB[i].material.SetTexture("_UnlitColorMap", AttackBlindedTexture);
                     if (!AisLocal) MoveTriggersB[i].hoverTip = "Play ??? : [E]";
@@ -1064,14 +1064,14 @@ namespace SelroRia.Features
             // Move 1 (Block) lowers each hit this player takes this round by one. Both switches
             // below read blockedBlastA/B, so these counters have to be set before any damage is
             // dealt.
-            bool attackingA = ChosenMoveA == 1;
-            bool attackingB = ChosenMoveB == 1;
+            bool blockingA = ChosenMoveA == 1;
+            bool blockingB = ChosenMoveB == 1;
 
-            if (attackingA)
+            if (blockingA)
             {
                 blockedBlastA += 1;
             }
-            if (attackingB)
+            if (blockingB)
             {
                 blockedBlastB += 1;
             }
@@ -1325,19 +1325,19 @@ namespace SelroRia.Features
         [ServerRpc]
         private void EndGameServerRpc(int overrideVictoriousPlayer)
         {
-            bool victoriousPlayer = false;
-            bool player = false;
+            bool hasWinner = false;
+            bool winnerIsA = false;
 
             CanStartGame = false;
             StartCooldown = 1.5f;
             BattleEndCountdown = 0f;
-            // The game counts as won if at least one figure is still alive. player == true means B
-            // died, which is why the win animation is played on figure A. Overrides 1 and 2 force
+            // The game counts as won if at least one figure is still alive. winnerIsA == true means
+            // B died, which is why the win animation is played on figure A. Overrides 1 and 2 force
             // the winner when a player dies in-game: 1 means A's player died, so B wins.
             if (FigureA.Dead == false || FigureB.Dead == false)
             {
-                victoriousPlayer = true;
-                if (FigureB.Dead) player = true;
+                hasWinner = true;
+                if (FigureB.Dead) winnerIsA = true;
             }
 
             roundCounter = 0;
@@ -1350,9 +1350,9 @@ namespace SelroRia.Features
             Synced = false;
             ResetCardCaps();
 
-            if (overrideVictoriousPlayer == 1) EndGameClientRpc(victoriousPlayer, false, PreviousHealthA, PreviousHealthB, CurrentTrack);
-            else if (overrideVictoriousPlayer == 2) EndGameClientRpc(victoriousPlayer, true, PreviousHealthA, PreviousHealthB, CurrentTrack);
-            else EndGameClientRpc(victoriousPlayer, player, PreviousHealthA, PreviousHealthB, CurrentTrack);
+            if (overrideVictoriousPlayer == 1) EndGameClientRpc(hasWinner, false, PreviousHealthA, PreviousHealthB, CurrentTrack);
+            else if (overrideVictoriousPlayer == 2) EndGameClientRpc(hasWinner, true, PreviousHealthA, PreviousHealthB, CurrentTrack);
+            else EndGameClientRpc(hasWinner, winnerIsA, PreviousHealthA, PreviousHealthB, CurrentTrack);
 
             SetMoveInteracts(false, 2);
             SetStealInteracts(false, 0);
@@ -1371,7 +1371,7 @@ namespace SelroRia.Features
         }
 
         [ClientRpc]
-        private void EndGameClientRpc(bool victoriousPlayer, bool player, int previousHealthA, int previousHealthB, int track)
+        private void EndGameClientRpc(bool hasWinner, bool winnerIsA, int previousHealthA, int previousHealthB, int track)
         {
             if (FigureItemA == null)
             {
@@ -1384,10 +1384,10 @@ namespace SelroRia.Features
 
             ViewCardsRoundCounterA = 0;
             ViewCardsRoundCounterB = 0;
-            if (victoriousPlayer)
+            if (hasWinner)
             {
                 StartCoroutine(SwitchBattleMusic(false, false, true, track));
-                if (player) FigureItemA.Animator.SetTrigger("BattleWin");
+                if (winnerIsA) FigureItemA.Animator.SetTrigger("BattleWin");
                 else FigureItemB.Animator.SetTrigger("BattleWin");
             }
             else
@@ -1470,10 +1470,9 @@ namespace SelroRia.Features
 
         private void HealPlayer(int player, int healAmount)
         {
-            int newHealth = healAmount;
             if (player == 0)
             {
-                FigureA.Health += newHealth;
+                FigureA.Health += healAmount;
                 // Health is capped at 16. That matches the health tokens, one per point, which
                 // DisplayHealthTokens indexes by health value.
                 if (FigureA.Health > 16)
@@ -1483,7 +1482,7 @@ namespace SelroRia.Features
             }
             else
             {
-                FigureB.Health += newHealth;
+                FigureB.Health += healAmount;
                 if (FigureB.Health > 16)
                 {
                     FigureB.Health = 16;
