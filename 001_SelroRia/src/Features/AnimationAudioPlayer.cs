@@ -18,19 +18,19 @@ namespace SelroRia.Features
 
         public UnityEvent Event;
 
-        public void PlayAudioInList(int clip)
+        public void PlayAudioInList(int clipIndex)
         {
-            audioSource.PlayOneShot(audioClips[clip]);
+            audioSource.PlayOneShot(audioClips[clipIndex]);
         }
 
-        public void PlayParticleInList(int particleSystem)
+        public void PlayParticleInList(int particleIndex)
         {
-            particleSystems[particleSystem].Play();
+            particleSystems[particleIndex].Play();
         }
 
-        public void InvokeExtraUnityEvent(int ev)
+        public void InvokeExtraUnityEvent(int eventIndex)
         {
-            ExtraUnityEvents[ev].Invoke();
+            ExtraUnityEvents[eventIndex].Invoke();
         }
 
         public void InvokeEvent()

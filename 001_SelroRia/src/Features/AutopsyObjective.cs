@@ -118,26 +118,26 @@ namespace SelroRia.Features
             for (int i = 0; i < ReportAmount; i++)
             {
                 Autopsy autopsy = new Autopsy();
-                int name = UnityEngine.Random.Range(0, Names.Count);
+                int nameId = UnityEngine.Random.Range(0, Names.Count);
 
                 // Rerolls until unique among earlier picks; the value drawn before the loop is
                 // always replaced.
                 do
                 {
-                    name = UnityEngine.Random.Range(0, Names.Count);
-                } while (namesIds.Take(i).Contains(name));
+                    nameId = UnityEngine.Random.Range(0, Names.Count);
+                } while (namesIds.Take(i).Contains(nameId));
 
-                int causeOfDeath = UnityEngine.Random.Range(0, CauseOfDeath.Count);
+                int causeOfDeathId = UnityEngine.Random.Range(0, CauseOfDeath.Count);
 
                 // Same uniqueness rule for causes, which needs at least twelve causes; 30 are
                 // listed.
                 do
                 {
-                    causeOfDeath = UnityEngine.Random.Range(0, CauseOfDeath.Count);
-                } while (causeOfDeathIds.Take(i).Contains(causeOfDeath));
+                    causeOfDeathId = UnityEngine.Random.Range(0, CauseOfDeath.Count);
+                } while (causeOfDeathIds.Take(i).Contains(causeOfDeathId));
 
-                namesIds[i] = name;
-                causeOfDeathIds[i] = causeOfDeath;
+                namesIds[i] = nameId;
+                causeOfDeathIds[i] = causeOfDeathId;
 
                 autopsy.NameId = namesIds[i];
                 autopsy.CauseOfDeathId = causeOfDeathIds[i];
@@ -155,7 +155,7 @@ namespace SelroRia.Features
         }
 
         [ClientRpc]
-        private void SetupAutopsyValuesClientRpc(int[] names, int[] causeOfDeath, int reportId)
+        private void SetupAutopsyValuesClientRpc(int[] nameIds, int[] causeOfDeathIds, int reportId)
         {
             if (NetworkManager == null || !NetworkManager.IsListening)
                 return;
@@ -167,17 +167,17 @@ namespace SelroRia.Features
 
                 // The report texture is chosen by cause id, so the image shows that report's
                 // cause.
-                ReportRenderers[i].material.SetTexture("_BaseColorMap", ReportTextures[causeOfDeath[i]]);
+                ReportRenderers[i].material.SetTexture("_BaseColorMap", ReportTextures[causeOfDeathIds[i]]);
 
-                NameTexts[i].text = Names[names[i]];
+                NameTexts[i].text = Names[nameIds[i]];
                 // The morgue tag for slot i gets the same name as report i.
-                MorgueNameTexts[i].text = Names[names[i]];
+                MorgueNameTexts[i].text = Names[nameIds[i]];
             }
 
             // Looked up after setup; if no hint exists in the scene, the hint is just skipped.
             AutopsyHint = FindObjectOfType<AutopsyHint>();
 
-            AutopsyHint?.SetText(this.CauseOfDeath[causeOfDeath[ChosenReportId]]);
+            AutopsyHint?.SetText(this.CauseOfDeath[causeOfDeathIds[ChosenReportId]]);
         }
     }
 }

@@ -102,9 +102,9 @@ namespace SelroRia.Features
         }
 
         [ClientRpc]
-        private void SetPuzzleActiveClientRpc(bool value, bool finished)
+        private void SetPuzzleActiveClientRpc(bool active, bool finished)
         {
-            if (value)
+            if (active)
             {
                 LoopingSfx.Play();
             }

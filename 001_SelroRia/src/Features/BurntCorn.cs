@@ -19,11 +19,11 @@ namespace SelroRia.Features
         /// </summary>
         public void BurnAllCorn()
         {
-            BurntCorn[] corn = FindObjectsOfType<BurntCorn>();
-            foreach (BurntCorn cornRend in corn)
+            BurntCorn[] allCorn = FindObjectsOfType<BurntCorn>();
+            foreach (BurntCorn corn in allCorn)
             {
-                if (!cornRend.burn) continue;
-                cornRend.BurnCorn();
+                if (!corn.burn) continue;
+                corn.BurnCorn();
             }
         }
     }
