@@ -8,7 +8,7 @@ namespace SelroRia.EnemyAiChanges
     /// </summary>
     internal class AssimilatedGrowth : CadaverGrowthAI { }
 
-    // Listed in the plug-in's init list; nothing else in the project calls them yet.
+    // Listed in the plug-in's init list; nothing else in the project calls them.
     internal class SpecialJester : MonoBehaviour { }
     internal class AssimilatedEmployee : MonoBehaviour { }
     internal class Arachnohead : MonoBehaviour { }

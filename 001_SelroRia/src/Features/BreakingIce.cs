@@ -118,8 +118,7 @@ namespace SelroRia.Features
                 bool destroy = false;
                 // An unguaranteed approach breaks the ice one time in four; either way the check
                 // trigger is locked afterwards.
-                float rand = UnityEngine.Random.Range(0f, 1f);
-                if (rand < 0.25f)
+                if (UnityEngine.Random.Range(0f, 1f) < 0.25f)
                 {
                     destroy = true;
                     IceBroken = true;
