@@ -170,15 +170,15 @@ class CadaverMonstrocity : NetworkBehaviour
                 break;
 
             case 1: //biter
-                int bitenum = UnityEngine.Random.Range(0, 3);
-                InitiateAttackClientRpc(attackType, bitenum);
+                int biteAttackNum = UnityEngine.Random.Range(0, 3);
+                InitiateAttackClientRpc(attackType, biteAttackNum);
                 break;
 
             case 2: //flower
 
-                int flownum = UnityEngine.Random.Range(0, 4);
+                int flowerAttackNum = UnityEngine.Random.Range(0, 4);
 
-                InitiateAttackClientRpc(attackType, flownum);
+                InitiateAttackClientRpc(attackType, flowerAttackNum);
 
                 break;
         }
@@ -206,27 +206,22 @@ class CadaverMonstrocity : NetworkBehaviour
         }
         __rpc_exec_stage = __RpcExecStage.None;
 
-        string attack = "";
-
         switch (attackType)
         {
             case 0:
                 // Trigger names are built from type plus variant and must exist in the animator
                 // controller.
-                attack = "tentacle" + attackNum;
-                MonstrocityAnimator.SetTrigger(attack);
+                MonstrocityAnimator.SetTrigger("tentacle" + attackNum);
 
 
                 break;
 
             case 1:
-                attack = "bite" + attackNum;
-                MonstrocityAnimator.SetTrigger(attack);
+                MonstrocityAnimator.SetTrigger("bite" + attackNum);
                 break;
 
             case 2:
-                attack = "flower" + attackNum;
-                MonstrocityAnimator.SetTrigger(attack);
+                MonstrocityAnimator.SetTrigger("flower" + attackNum);
                 break;
         }
 
@@ -408,10 +403,10 @@ class CadaverMonstrocity : NetworkBehaviour
         {
             return;
         }
-        ByteUnpacker.ReadValueBitPacked(reader, out int value);
-        ByteUnpacker.ReadValueBitPacked(reader, out int value2);
+        ByteUnpacker.ReadValueBitPacked(reader, out int attackType);
+        ByteUnpacker.ReadValueBitPacked(reader, out int attackNum);
         target.__rpc_exec_stage = __RpcExecStage.Client;
-        ((CadaverMonstrocity)target).InitiateAttackClientRpc(value, value2);
+        ((CadaverMonstrocity)target).InitiateAttackClientRpc(attackType, attackNum);
         target.__rpc_exec_stage = __RpcExecStage.None;
     }
 
