@@ -15,14 +15,14 @@ public class CodeGenerator : MonoBehaviour {
     }
 
     public string GenerateCode() {
-        string generate = "";
+        string code = "";
         for (int i = 0; i < CodeLength; i++) {
-            int random = UnityEngine.Random.Range(0, 10);
-            generate += random.ToString();
-            intCode[i] = random;
+            int digit = UnityEngine.Random.Range(0, 10);
+            code += digit.ToString();
+            intCode[i] = digit;
         }
 
-        GeneratedCode = generate;
+        GeneratedCode = code;
         return GeneratedCode;
     }
 }

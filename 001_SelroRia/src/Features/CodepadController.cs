@@ -123,8 +123,8 @@ internal class CodepadController : NetworkBehaviour {
             return;
         }
 
-        int randomInt = UnityEngine.Random.Range(0, ButtonSounds.Count);
-        CodepadSfx.PlayOneShot(ButtonSounds[randomInt], 1);
+        int soundIndex = UnityEngine.Random.Range(0, ButtonSounds.Count);
+        CodepadSfx.PlayOneShot(ButtonSounds[soundIndex], 1);
 
         if (fullCode) {
             // Input stays locked until a failed sequence resets it; after a match it never

@@ -215,8 +215,8 @@ namespace SelroRia.Features
 
             SheetBreakParticles.Play();
             CompactorParticles.Play();
-            int rndSfx = UnityEngine.Random.Range(0, SheetDestroyClips.Count);
-            SheetSfx.PlayOneShot(SheetDestroyClips[rndSfx]);
+            int clipIndex = UnityEngine.Random.Range(0, SheetDestroyClips.Count);
+            SheetSfx.PlayOneShot(SheetDestroyClips[clipIndex]);
 
             // Difficulty is fixed once, on the first unjam on the server, using whoever is inside
             // at that moment.

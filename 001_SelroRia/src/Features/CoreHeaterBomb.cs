@@ -59,9 +59,9 @@ namespace SelroRia.Features
             if (Charges == MaxCharges || Exploded) return;
             // This gives the fraction of charge left. With 5 max and 2 left it is 0.4, giving a
             // flash interval of 2 + 0.4 * 28 = 13.2s.
-            float value = (1f / MaxCharges) * Charges;
+            float chargeFraction = (1f / MaxCharges) * Charges;
 
-            float flashInterval = Mathf.Lerp(FlashIntervalMin, FlashIntervalMax, value);
+            float flashInterval = Mathf.Lerp(FlashIntervalMin, FlashIntervalMax, chargeFraction);
             // On the last charge the interval is pinned at 2s. At zero charges the Lerp already
             // gives FlashIntervalMin, and the next elapsed interval explodes instead of flashing.
             if (Charges == 1)
@@ -126,9 +126,9 @@ namespace SelroRia.Features
             yield return new WaitForSeconds(0.3f);
             // One index is used for both lists, so the inside and outside groans stay paired.
             // BombGroanInside must be at least as long as BombGroan.
-            int rand = Random.Range(0, BombGroan.Count);
-            OutsideAudio.PlayOneShot(BombGroan[rand]);
-            InsideAudio.PlayOneShot(BombGroanInside[rand]);
+            int groanIndex = Random.Range(0, BombGroan.Count);
+            OutsideAudio.PlayOneShot(BombGroan[groanIndex]);
+            InsideAudio.PlayOneShot(BombGroanInside[groanIndex]);
             
             BombQuakeParticle.Play();
             yield break;

@@ -36,11 +36,11 @@ namespace SelroRia.Features
             {
                 // Each pick is removed from the pool, so no button is flipped twice and the
                 // scramble cannot undo itself.
-                int random = Random.Range(0, spareButtons.Count);
+                int buttonIndex = Random.Range(0, spareButtons.Count);
                 // Flips use playerSwitch false, so neighbours are untouched and no press sounds
                 // play.
-                spareButtons[random].FlipButton(false);
-                spareButtons.RemoveAt(random);
+                spareButtons[buttonIndex].FlipButton(false);
+                spareButtons.RemoveAt(buttonIndex);
             }
             spareButtons.Clear();
         }

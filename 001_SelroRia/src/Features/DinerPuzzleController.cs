@@ -66,14 +66,14 @@ namespace SelroRia.Features
             int TotalOfGores = 0;
             for (int i = 0; i < Chandeliers.Count; i++)
             {
-                bool result = UnityEngine.Random.Range(0f, 1f) < 0.5f;
-                ChandeliersEnabled[i] = result;
-                Chandeliers[i].SetChandelierStateServer(result);
+                bool lightOn = UnityEngine.Random.Range(0f, 1f) < 0.5f;
+                ChandeliersEnabled[i] = lightOn;
+                Chandeliers[i].SetChandelierStateServer(lightOn);
                 Chandeliers[i].Id = i;
 
-                bool result2 = UnityEngine.Random.Range(0f, 1f) < 0.5f;
-                GoreRenderersEnabled[i] = result2;
-                if (result2) TotalOfGores++;
+                bool goreShown = UnityEngine.Random.Range(0f, 1f) < 0.5f;
+                GoreRenderersEnabled[i] = goreShown;
+                if (goreShown) TotalOfGores++;
             }
 
             // Rule by gore count: 0 to 2 means all lights off, 7 or more means all lights on, an
@@ -169,14 +169,14 @@ namespace SelroRia.Features
                 PuzzleCompleteHost.Invoke();
                 // The int Range upper bound is exclusive, so this is always a valid chandelier
                 // index.
-                int randomChan = UnityEngine.Random.Range(0, Chandeliers.Count);
-                PuzzleCompleteClientRpc(randomChan);
+                int flickerIndex = UnityEngine.Random.Range(0, Chandeliers.Count);
+                PuzzleCompleteClientRpc(flickerIndex);
             }
         }
 
         [ClientRpc]
 
-        private void PuzzleCompleteClientRpc(int rChan)
+        private void PuzzleCompleteClientRpc(int flickerIndex)
         {
             // Locks every chandelier trigger so the lights can no longer be toggled after solving.
             foreach (Chandelier chan in Chandeliers)
@@ -184,8 +184,8 @@ namespace SelroRia.Features
                 chan.Trigger.interactable = false;
             }
             Animator.SetTrigger("finish");
-            Chandeliers[rChan].Animator.SetTrigger("flicker");
-            Chandeliers[rChan].AudioSource.PlayOneShot(Chandeliers[rChan].Flicker);
+            Chandeliers[flickerIndex].Animator.SetTrigger("flicker");
+            Chandeliers[flickerIndex].AudioSource.PlayOneShot(Chandeliers[flickerIndex].Flicker);
         }
 
 

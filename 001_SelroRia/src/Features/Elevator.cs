@@ -233,15 +233,15 @@ namespace SelroRia.Features
         /// Order: buzz and event, hide floor objects, wait, follow the curve, wait 2.5s, then open
         /// the door, release the button and unlock.
         /// </summary>
-        IEnumerator MoveCoroutine(Vector3 tStart, Vector3 tEnd, float duration, float preMoveDuration, int floor, bool button)
+        IEnumerator MoveCoroutine(Vector3 tStart, Vector3 tEnd, float duration, float preMoveDuration, int floor, bool floorButton)
         {
             if (PlayBuzzAtStart)
                 ElevatorBuzzSfx.PlayOneShot(ElevatorBuzz);
 
             ElevatorMoveEvent.Invoke();
 
-            foreach (var obj in FloorObjects)
-                obj.SetActive(false);
+            foreach (var floorObject in FloorObjects)
+                floorObject.SetActive(false);
 
             yield return new WaitForSeconds(preMoveDuration);
 
@@ -254,9 +254,9 @@ namespace SelroRia.Features
                 t += Time.deltaTime;
                 // The curve maps progress 0..1 to a lerp factor; with duration 3.5 and t 1.75 the
                 // curve is sampled at 0.5.
-                float evaluatedDuration = ElevatorCurve.Evaluate(t / duration);
+                float lerpFactor = ElevatorCurve.Evaluate(t / duration);
 
-                ElevatorHeight = Vector3.Lerp(tStart, tEnd, evaluatedDuration);
+                ElevatorHeight = Vector3.Lerp(tStart, tEnd, lerpFactor);
 
                 yield return 0;
             }
@@ -270,10 +270,10 @@ namespace SelroRia.Features
             if (FloorDoorAnimators.Count > 0)
                 FloorDoorAnimators[floor].SetBool("open", true);
 
-            if (FloorButtonAnimators.Count > floor && button)
+            if (FloorButtonAnimators.Count > floor && floorButton)
                 FloorButtonAnimators[floor].SetBool("pressed", false);
 
-            if (PanelButtonAnimators.Count > floor && !button)
+            if (PanelButtonAnimators.Count > floor && !floorButton)
                 PanelButtonAnimators[floor].SetBool("pressed", false);
 
             IsElevatorMoving = false;
