@@ -90,7 +90,7 @@ namespace SelroRia.Features
             RandomImpactTime = UnityEngine.Random.Range(0.1f, 0.5f);
 
             // State 2 is for the ship object and state 1 for scrap; other values do nothing.
-            if (IsResearchShip && ResearchShipState == 2)
+            if (IsResearchShip && ResearchShipState == SelroRia.ResearchShipState.Broken)
             {
                 if (ShipCrashed)
                 {
@@ -125,7 +125,7 @@ namespace SelroRia.Features
         {
             if (!IsServer || !WillCrash) return;
             // Day fraction from 0 to 1, compared with RandomImpactTime.
-            float CurrentTime = (float)TimeOfDay.Instance.currentDayTime / (float)TimeOfDay.Instance.totalTime;
+            float CurrentTime = TimeOfDay.Instance.currentDayTime / TimeOfDay.Instance.totalTime;
             if (!HasCrashed && CurrentTime > RandomImpactTime && IsResearchScrap)
             {
                 HasCrashed = true;

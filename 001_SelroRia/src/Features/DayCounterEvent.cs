@@ -46,9 +46,7 @@ namespace SelroRia.Features
             UpdateFailSafeMoons();
             // Unity's int Range excludes the upper bound, so the crash day falls between 72 and 93
             // inclusive.
-            int SpaceshipSTealCrashDay = UnityEngine.Random.Range(72, 94);
-
-            SelroRiaPlugin.CurrentSave.SetCrashDay(SpaceshipSTealCrashDay);
+            SelroRiaPlugin.CurrentSave.SetCrashDay(UnityEngine.Random.Range(72, 94));
             DaysShipCrash = SelroRiaPlugin.CurrentSave.GetCrashDay();
 
             // Days spent are read from the game's own save stats, defaulting to 0 for a save that
@@ -60,8 +58,7 @@ namespace SelroRia.Features
             RandomWarningTime = UnityEngine.Random.Range(0.1f, 0.5f);
 
             // Example: crash day 80 with 20 days passed gives 60 days shown on the sign.
-            int SpaceshipStealDaysCount = DaysShipCrash - SelroRiaPlugin.CurrentSave.GetDaysPassed(); //gets the days until it's meant to crash
-            DaysTillCrash = SpaceshipStealDaysCount;
+            DaysTillCrash = DaysShipCrash - SelroRiaPlugin.CurrentSave.GetDaysPassed(); //gets the days until it's meant to crash
             // Only the server decides; clients just receive the warning through the RPC.
             CheckIfWarningToday();
         }
@@ -95,7 +92,7 @@ namespace SelroRia.Features
                     WarningToday = true;
                     // Reaching the crash day on phase 3 also moves the ship state to 2 before the
                     // warning plays.
-                    SelroRiaPlugin.CurrentSave.SetShipState(2);
+                    SelroRiaPlugin.CurrentSave.SetShipState(ResearchShipState.Broken);
                 }
                 else if (CurrentPhase == 4 && !HasCrashed && IsTrite)
                 {
@@ -155,8 +152,7 @@ namespace SelroRia.Features
             DaysText2.text = daysTillCrash.ToString() + " HELP";
             // Trigger names are "warning0" to "warning4", so the Animator needs a trigger for each
             // phase number.
-            string param = "warning" + warning.ToString();
-            WarningSignAnimator.SetTrigger(param);
+            WarningSignAnimator.SetTrigger("warning" + warning.ToString());
         }
 
         private void UpdateFailSafeMoons()
