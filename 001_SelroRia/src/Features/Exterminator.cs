@@ -107,7 +107,7 @@ namespace SelroRia.Features
             if (!IsServer) return;
             var move = false;
             var moveleft = false;
-            float random = Random.value; 
+            float moveRoll = Random.value; 
 
             // After 13 executed attacks the final phase starts: 2 if all four minions are dead,
             // otherwise 1.
@@ -125,7 +125,7 @@ namespace SelroRia.Features
             } else {
                 // Above one half it steps up (flagged "left"), otherwise down. At an edge it stays
                 // put and move stays false.
-                if (random > 0.5f)
+                if (moveRoll > 0.5f)
                 {
                     if (CurrentPosition < 2)
                     {
@@ -216,9 +216,9 @@ namespace SelroRia.Features
         /// "Attack" trigger fires.
         /// </summary>
         [ClientRpc]
-        public void TriggerMoveClientRpc(bool stay, bool left)
+        public void TriggerMoveClientRpc(bool move, bool left)
         {
-            if (!stay)
+            if (!move)
             {
                 MainManager.SetTrigger("Attack");
             }
@@ -263,15 +263,15 @@ namespace SelroRia.Features
         /// </summary>
         public void EyesBlinkSequence()
         {
-            int randomNum = Random.Range(0, BlinkSounds.Count);
+            int soundIndex = Random.Range(0, BlinkSounds.Count);
 
-            StartCoroutine(EyeSequenceCoroutine(EyeBlink, true, BlinkSounds[randomNum]));
+            StartCoroutine(EyeSequenceCoroutine(EyeBlink, true, BlinkSounds[soundIndex]));
         }
 
         public void EyesFinalSequence()
         {
-            int randomNum = Random.Range(0, BlinkSounds.Count);
-            StartCoroutine(EyeSequenceCoroutine(EyeFinal, false, BlinkSounds[randomNum]));
+            int soundIndex = Random.Range(0, BlinkSounds.Count);
+            StartCoroutine(EyeSequenceCoroutine(EyeFinal, false, BlinkSounds[soundIndex]));
         }
 
         public void EyesOpenSequence()
@@ -296,10 +296,10 @@ namespace SelroRia.Features
             if (Clip != null) EyesAudio.PlayOneShot(Clip, 1f);
             if (Eyes != null)
             {
-                foreach (var fr in Eyes)
+                foreach (var frame in Eyes)
                 {
-                    ExterminatorEye1.materials[1].SetTexture("_BaseColorMap", fr);
-                    ExterminatorEye2.materials[1].SetTexture("_BaseColorMap", fr);
+                    ExterminatorEye1.materials[1].SetTexture("_BaseColorMap", frame);
+                    ExterminatorEye2.materials[1].SetTexture("_BaseColorMap", frame);
                     yield return new WaitForSeconds(0.2f);
                 }
                 if (Eyes == EyeBlink)

@@ -74,9 +74,9 @@ namespace SelroRia.Features
         /// </summary>
         private void CalmYourShit(bool unCalm)
         {
-            foreach (var Tent in Tentacles)
+            foreach (var Tentacle in Tentacles)
             {
-                Tent.SetActive(unCalm);
+                Tentacle.SetActive(unCalm);
             }
         }
 
@@ -232,9 +232,9 @@ namespace SelroRia.Features
                 return;
             }
 
-            ByteUnpacker.ReadValueBitPacked(reader, out int anger);
+            ByteUnpacker.ReadValueBitPacked(reader, out int angeredState);
             target.__rpc_exec_stage = __RpcExecStage.Execute;
-            ((HyxAngerManagementIssues)target).TriggerAngerEffectClientRpc(anger);
+            ((HyxAngerManagementIssues)target).TriggerAngerEffectClientRpc(angeredState);
             target.__rpc_exec_stage = __RpcExecStage.None;
         }
 

@@ -15,16 +15,16 @@ namespace SelroRia.Features
         
         void Awake()
         {
-            bool result = false;
+            bool isHyxScene = false;
             // RoundManager.Instance and its currentLevel must already exist when this object
             // wakes.
             var level = RoundManager.Instance.currentLevel;
             if (level.sceneName == "HyxScene")
             {
-                result = true;
+                isHyxScene = true;
             }
 
-            if (result)
+            if (isHyxScene)
                 Event.Invoke();
             else
                 InverseEvent.Invoke();

@@ -46,9 +46,9 @@ namespace SelroRia.Features
             LassomanObject[] objects = FindObjectsOfType<LassomanObject>();
             // Every LassomanObject in the scene is released on each client, since their events run
             // locally.
-            foreach (LassomanObject obj in objects)
+            foreach (LassomanObject lassomanObject in objects)
             {
-                obj.LassomanReleasedEvent();
+                lassomanObject.LassomanReleasedEvent();
             }
         }
     }
