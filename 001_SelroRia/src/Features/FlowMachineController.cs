@@ -42,16 +42,16 @@ namespace SelroRia.Features
             foreach(var lever in Levers)
             {
                 // Integer Range excludes MaxLeverStates, so values run 1..MaxLeverStates-1.
-                var value = UnityEngine.Random.Range(1, lever.MaxLeverStates);
-                lever.UpdateLeverState(value);
-                var value2 = UnityEngine.Random.Range(1, lever.MaxLeverStates);
+                var goal = UnityEngine.Random.Range(1, lever.MaxLeverStates);
+                lever.UpdateLeverState(goal);
+                var startState = UnityEngine.Random.Range(1, lever.MaxLeverStates);
                 // Rerolls until the current state differs from the goal, so no lever starts
                 // solved; this never ends if only one value is possible.
-                while (value == value2)
+                while (goal == startState)
                 {
-                    value2 = UnityEngine.Random.Range(1, lever.MaxLeverStates);
+                    startState = UnityEngine.Random.Range(1, lever.MaxLeverStates);
                 }
-                lever.UpdateLeverCurrentState(value2);
+                lever.UpdateLeverCurrentState(startState);
             }
         }
 

@@ -164,7 +164,7 @@ namespace SelroRia.Features
         }
         
         [ClientRpc]
-        void MoveLeverClientRpc(float leverAnimState, int newLevers, bool moveDown)
+        void MoveLeverClientRpc(float leverAnimState, int newLeverState, bool moveDown)
         {
             if (NetworkManager == null || !NetworkManager.IsListening) return;
             
@@ -172,7 +172,7 @@ namespace SelroRia.Features
             // SetLeverTriggers.
             LeverTriggerDown.interactable = false;
             LeverTriggerUp.interactable = false;
-            StartCoroutine(MoveLeverCoroutine(leverAnimState, 0.6f, newLevers));
+            StartCoroutine(MoveLeverCoroutine(leverAnimState, 0.6f, newLeverState));
             
             if (moveDown) LeverSwitchSfx.PlayOneShot(LeverSwitchClipDown);
             else LeverSwitchSfx.PlayOneShot(LeverSwitchClipUp);
@@ -182,7 +182,7 @@ namespace SelroRia.Features
         /// Eases from the current animator value to the target over duration seconds, then updates
         /// triggers, and on the server checks the puzzle.
         /// </summary>
-        IEnumerator MoveLeverCoroutine(float leverAnimState, float duration, int newLevers)
+        IEnumerator MoveLeverCoroutine(float leverAnimState, float duration, int newLeverState)
         {
             float time = 0.0f;
             // Captures the start value once so the lerp runs from a fixed origin while
@@ -201,7 +201,7 @@ namespace SelroRia.Features
             
             LeverPostSwitchSfx?.PlayOneShot(LeverPostMoveClip);
 
-            SetLeverTriggers(newLevers);
+            SetLeverTriggers(newLeverState);
 
             if (IsServer) LeverController?.CheckLeverPuzzle();
 

@@ -32,10 +32,10 @@ namespace SelroRia.Features
         {
             // Random.Range with float bounds can return 1, which is never below 1, so a chance of
             // exactly 100 can still fail on that roll.
-            var zapChance = UnityEngine.Random.Range(0f, 1f);
+            var zapRoll = UnityEngine.Random.Range(0f, 1f);
             // The chance is divided by 100, so values above 100 always succeed and negative values
             // never do.
-            if (zapChance < (this.ZapSuccessChance / 100))
+            if (zapRoll < (this.ZapSuccessChance / 100))
             {
                 // The roll happens on the calling peer and only the outcome is sent, so peers
                 // never roll separately and disagree.
@@ -49,8 +49,8 @@ namespace SelroRia.Features
 
         public void CalculateHit()
         {
-            var hitChance = UnityEngine.Random.Range(0f, 1f);
-            if (hitChance < (this.HitSuccessChance / 100))
+            var hitRoll = UnityEngine.Random.Range(0f, 1f);
+            if (hitRoll < (this.HitSuccessChance / 100))
             {
                 this.SuccessServerRpc(false);
             }
