@@ -224,7 +224,7 @@ namespace SelroRia.Features
             string amountText = "";
             for (int i = 0; i < CraftableItems[page].RequiredAmounts.Length; ++i)
             {
-                string condition = "";
+                string condition;
                 // items is indexed by material id, not by ingredient position. For example, with 5
                 // plastic stock against a need of 2, the line reads "5/2 - O".
                 if (items[CraftableItems[page].RequiredMaterials[i]] < CraftableItems[page].RequiredAmounts[i]) condition = " - X";
@@ -242,15 +242,15 @@ namespace SelroRia.Features
         /// </summary>
         string SetSelectionText(int page)
         {
-            string text = "";
+            string selectionText = "";
             for (int i = 0; i < CraftableItems.Count; ++i)
             {
                 if (i == page)
-                    text += "o";
+                    selectionText += "o";
                 else
-                    text += ".";
+                    selectionText += ".";
             }
-            return text;
+            return selectionText;
         }
         /// <summary>
         /// Enables or disables the confirm button locally on each client. The server still
@@ -487,14 +487,14 @@ namespace SelroRia.Features
             UpdateSelectedItemClientRpc(CraftingItems.ToArray(), CurrentSelectedRecipe);
             // True means the previous button was pressed, and it selects which button animates on
             // clients.
-            bool button = page < 0;
-            ChangePageClientRpc(button);
+            bool previousPressed = page < 0;
+            ChangePageClientRpc(previousPressed);
         }
         [ClientRpc]
-        private void ChangePageClientRpc(bool button)
+        private void ChangePageClientRpc(bool previousPressed)
         {
             ButtonSfx.PlayOneShot(ButtonPress);
-            if (!button)
+            if (!previousPressed)
             {
                 ButtonAnimatorNext.SetTrigger("press");
                 SelectScreenSfx.PlayOneShot(SelectNext);
