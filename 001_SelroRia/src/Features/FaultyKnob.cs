@@ -48,10 +48,8 @@ namespace SelroRia.Features
             // Later requests get the values already rolled, so progress is kept.
             if (IsKnobSet) { SetknobValueClientRpc(KnobState, CorrectKnobState, IsCorrect); return; }
             // Random.Range with ints excludes the max, so both values fall in 0..KnobTurnAmount-1.
-            int Value = UnityEngine.Random.Range(0, KnobTurnAmount);
-            int CorrectValue = UnityEngine.Random.Range(0, KnobTurnAmount);
-            KnobState = Value;
-            CorrectKnobState = CorrectValue;
+            KnobState = UnityEngine.Random.Range(0, KnobTurnAmount);
+            CorrectKnobState = UnityEngine.Random.Range(0, KnobTurnAmount);
             IsKnobSet = true;
             if (KnobState == CorrectKnobState) IsCorrect = true;
             else IsCorrect = false;
@@ -86,19 +84,18 @@ namespace SelroRia.Features
         {
             // Every state change plays a twist sound; Faulty knobs zap instead of playing the
             // correct chime.
-            int soundInt = UnityEngine.Random.Range(0, KnobTwistSounds.Count);
-            KnobSfx.PlayOneShot(KnobTwistSounds[soundInt]);
+            int twistIndex = UnityEngine.Random.Range(0, KnobTwistSounds.Count);
+            KnobSfx.PlayOneShot(KnobTwistSounds[twistIndex]);
             if (Faulty)
             {
-                int soundInt2 = UnityEngine.Random.Range(0, KnobZap.Count);
-                KnobSfx.PlayOneShot(KnobZap[soundInt2]);
+                int zapIndex = UnityEngine.Random.Range(0, KnobZap.Count);
+                KnobSfx.PlayOneShot(KnobZap[zapIndex]);
                 ZapParticle.Play();
             } 
             else if (Correct && MakesCorrectSound) KnobSfx.PlayOneShot(KnobCorrect);
             // Each step is an equal slice of a full turn, e.g. with 6 steps, state 2 sits at 120
             // degrees.
             float angle = (360f / KnobTurnAmount) * dialState;
-            Vector3 relativePosition = new Vector3(0, angle, 0);
             Quaternion newRotation = Quaternion.Euler(0, angle, 0);
             KnobTransform.localRotation = newRotation;
         }

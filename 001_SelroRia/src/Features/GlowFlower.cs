@@ -59,8 +59,7 @@ namespace SelroRia.Features
             {
                 time += Time.deltaTime;
                 // Duration must be above zero, otherwise the loop never runs.
-                float timeDiv = time / Duration;
-                float animationProgress = AnimationCurve.Evaluate(timeDiv);
+                float animationProgress = AnimationCurve.Evaluate(time / Duration);
                 
                 // The curve scales the target, e.g. 0.5 × 6 gives intensity 3.
                 CurrentEmissionIntensity = animationProgress * EmissionIntensityTarget;
