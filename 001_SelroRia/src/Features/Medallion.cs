@@ -77,8 +77,8 @@ namespace SelroRia.Features
                             CurseIntervalTimer = 0;
                             PickCurseEffect();
                             // A roll in 0..1: one effect in five advances the stage, up to 3.
-                            float value = Random.Range(0f, 1f);
-                            if (value < 0.2f && CurseStage < 3)
+                            float stageRoll = Random.Range(0f, 1f);
+                            if (stageRoll < 0.2f && CurseStage < 3)
                                 CurseStage++;
                         }
                         // Messages run on their own 2.2 minute clock, about 132 seconds,
@@ -111,26 +111,26 @@ namespace SelroRia.Features
         /// </summary>
         void PickCurseEffect()
         {
-            int num1 = Random.Range(0, CurseAudioClips.Count);
-            int num2 = Random.Range(0, CurseAudioClipsB.Count);
-            int num3 = Random.Range(0, CurseAnimationsA.Count);
-            int num4 = Random.Range(0, CurseAnimationsB.Count);
+            int clipIndex = Random.Range(0, CurseAudioClips.Count);
+            int clipIndexB = Random.Range(0, CurseAudioClipsB.Count);
+            int animationIndexA = Random.Range(0, CurseAnimationsA.Count);
+            int animationIndexB = Random.Range(0, CurseAnimationsB.Count);
 
             switch (CurseStage)
             {
                 // Dull Sound Effects
                 case 0:
-                    CurseAudioSource.PlayOneShot(CurseAudioClips[num1]);
+                    CurseAudioSource.PlayOneShot(CurseAudioClips[clipIndex]);
                     break;
                 // More dary sounds + animation
                 case 1:
-                    CurseAudioSource.PlayOneShot(CurseAudioClips[num1]);
-                    CurseAnimator.SetTrigger(CurseAnimationsA[num3]);
+                    CurseAudioSource.PlayOneShot(CurseAudioClips[clipIndex]);
+                    CurseAnimator.SetTrigger(CurseAnimationsA[animationIndexA]);
                     break;
                 // Remove the medallion tricks you
                 case 2:
-                    CurseAudioSource.PlayOneShot(CurseAudioClipsB[num2]);
-                    CurseAnimator.SetTrigger(CurseAnimationsB[num4]);
+                    CurseAudioSource.PlayOneShot(CurseAudioClipsB[clipIndexB]);
+                    CurseAnimator.SetTrigger(CurseAnimationsB[animationIndexB]);
                     Stage3Event.Invoke();
                     break;
                 // Spawns enemy and gives effect
@@ -139,9 +139,9 @@ namespace SelroRia.Features
                     // fires once.
                     CurseActivated = false;
                     SpawnEnemyServerRpc();
-                    int num6 = Random.Range(0, CursedMessagesSpawned.Count);
-                    CurseAudioSource.PlayOneShot(CurseAudioClipsB[num2]);
-                    HUDManager.Instance.DisplayStatusEffect(CursedMessagesSpawned[num6]);
+                    int messageIndex = Random.Range(0, CursedMessagesSpawned.Count);
+                    CurseAudioSource.PlayOneShot(CurseAudioClipsB[clipIndexB]);
+                    HUDManager.Instance.DisplayStatusEffect(CursedMessagesSpawned[messageIndex]);
                     GameNetworkManager.Instance.localPlayerController.JumpToFearLevel(1, true);
                     GameNetworkManager.Instance.localPlayerController.insanityLevel = 50;
                     StartCoroutine(CurseStart());

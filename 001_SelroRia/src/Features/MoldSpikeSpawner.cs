@@ -26,10 +26,10 @@ namespace SelroRia.Features
             float size = Random.Range(5, 20);
             float roomHeight = 0f;
             // raycast up to find Room height
-            if (Physics.Raycast(transform.position, Vector3.up, out RaycastHit hit1, 30, LayerMask.GetMask("Room")))
+            if (Physics.Raycast(transform.position, Vector3.up, out RaycastHit ceilingHit, 30, LayerMask.GetMask("Room")))
             {
                 // Set spawn area size between 1 up and the height
-                roomHeight = hit1.distance;
+                roomHeight = ceilingHit.distance;
                 // The cast origin sits about halfway to the ceiling; Range(-1, 1) with ints yields
                 // only -1 or 0.
                 size = roomHeight / 2 + Random.Range(-1, 1);
@@ -40,13 +40,13 @@ namespace SelroRia.Features
 
             for (int i = 0; i < MoldSpikeCount; i++)
             {
-                Vector3 randSphere = Random.onUnitSphere;
+                Vector3 rayDirection = Random.onUnitSphere;
                 // Rays that miss within 20 units produce no spike, so fewer than MoldSpikeCount
                 // may appear.
-                if (Physics.Raycast(spawnPos, randSphere, out RaycastHit hit2, 20, LayerMask.GetMask("Room")))
+                if (Physics.Raycast(spawnPos, rayDirection, out RaycastHit surfaceHit, 20, LayerMask.GetMask("Room")))
                 {
-                    Quaternion rotation = Quaternion.FromToRotation(Vector3.up, hit2.normal);
-                    GameObject spike = Instantiate(MoldSpikeObject, hit2.point, rotation, gameObject.transform);
+                    Quaternion rotation = Quaternion.FromToRotation(Vector3.up, surfaceHit.normal);
+                    GameObject spike = Instantiate(MoldSpikeObject, surfaceHit.point, rotation, gameObject.transform);
                     spike.GetComponent<NetworkObject>().Spawn();
                     spike.transform.SetParent(gameObject.transform);
                     nObjects.Add(spike.GetComponent<NetworkObject>());

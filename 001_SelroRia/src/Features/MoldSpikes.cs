@@ -74,8 +74,8 @@ namespace SelroRia.Features
         {
             StartCoroutine(WiggleSpikesCoroutine(false));
             // MoldNotice must hold at least one clip or the index throws.
-            int num1 = Random.Range(0, MoldNotice.Count);
-            MoldAudio.PlayOneShot(MoldNotice[num1]);
+            int clipIndex = Random.Range(0, MoldNotice.Count);
+            MoldAudio.PlayOneShot(MoldNotice[clipIndex]);
         }
         [ClientRpc]
         void SpikesAttackClientRpc()

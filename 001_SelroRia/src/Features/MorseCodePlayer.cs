@@ -32,11 +32,11 @@ namespace SelroRia.Features
             // Each character becomes its digit value, so the code must contain only digits 0 to 9
             // with a clip for each.
             var numbers = Code.Select(x => x - '0').ToArray();
-            foreach (int num in numbers)
+            foreach (int digit in numbers)
             {
                 // Digits are appended, so calling this twice doubles the sequence and starts a
                 // second loop.
-                Numbers.Add(num);
+                Numbers.Add(digit);
             }
 
             StartCoroutine(LoopMorsecodeCoroutine());

@@ -23,7 +23,7 @@ namespace SelroRia.Features
         public List<Light> LightComponents;
 
         private float LightValue = 1f;
-        private float LightIncrease = 0f;
+        private float LightFadeRate = 0f;
         private float LightTimeFull = 0f;
         private float LightTimeOff = 0f;
 
@@ -39,7 +39,7 @@ namespace SelroRia.Features
             // Fade rate per second, so LightValue goes from 1 to 0 in LightDuration seconds; e.g.
             // 80 gives 0.0125 per second. A zero LightDuration gives an infinite rate and the fade
             // ends on its first frame.
-            LightIncrease = 1f / LightDuration;
+            LightFadeRate = 1f / LightDuration;
             // Adds 0 to RandomDelay seconds once per instance, so lanterns with equal settings
             // drift out of step.
             LightOffSeconds += Random.Range(0, RandomDelay);
@@ -62,8 +62,7 @@ namespace SelroRia.Features
                     BlinkTime = 0;
                     // Rolled once per BlinkInterval, so with 0.1 and 1 second a blink happens on
                     // about 10% of seconds.
-                    var random = Random.Range(0f, 1f) < BlinkChance;
-                    if (random)
+                    if (Random.Range(0f, 1f) < BlinkChance)
                         BlinkLightClientRpc();
                 }
             }
@@ -95,7 +94,7 @@ namespace SelroRia.Features
                 {
                     // Can step below zero on the last frame; the dimmers may briefly receive a
                     // small negative value before the reset.
-                    LightValue -= Time.deltaTime * LightIncrease;
+                    LightValue -= Time.deltaTime * LightFadeRate;
                     foreach (var light in Lights)
                     {
                         light.lightDimmer = LightValue;
@@ -203,8 +202,8 @@ namespace SelroRia.Features
             }
 
             //pick random AudioClip and play it
-            var rand = Random.Range(0, FlickerAudioClips.Count);
-            AudioSource.PlayOneShot(FlickerAudioClips[rand]);
+            var clipIndex = Random.Range(0, FlickerAudioClips.Count);
+            AudioSource.PlayOneShot(FlickerAudioClips[clipIndex]);
 
             while (blinkTime < 0.14f)
             {
