@@ -70,10 +70,10 @@ public class LightsPuzzle : NetworkBehaviour
             LightIds = new int[Lights.Count];
             LightStatuses = new bool[Lights.Count];
 
-            int[] lightsI = new int[LampSwitches.Count];
-            for (int i = 0; i < lightsI.Length; i++)     // Set all to -1 as a default value
+            int[] assignedSwitches = new int[LampSwitches.Count];
+            for (int i = 0; i < assignedSwitches.Length; i++)     // Set all to -1 as a default value
             {
-                lightsI[i] = -1;
+                assignedSwitches[i] = -1;
             }
 
             for (int i = 0; i < LightIds.Length; i++)    // Set the lights and lampswitches with random statuses, then assign a lightswitch to a light
@@ -85,19 +85,19 @@ public class LightsPuzzle : NetworkBehaviour
                 bool switchStatus = Random.Range(0f, 1f) < 0.5f ? true : false;
                 LampSwitches[i].SetLightSwitch(switchStatus);
 
-                int chosenLight = Random.Range(0, LampSwitches.Count);
+                int chosenSwitch = Random.Range(0, LampSwitches.Count);
 
                 // Retries until an unused switch is drawn; with every switch already taken this
                 // loop never ends.
-                while (lightsI.Contains(chosenLight))      // Re roll a different light switch if it's already linked to a different light
+                while (assignedSwitches.Contains(chosenSwitch))      // Re roll a different light switch if it's already linked to a different light
                 {
-                    chosenLight = Random.Range(0, LampSwitches.Count);
+                    chosenSwitch = Random.Range(0, LampSwitches.Count);
                 }
-                lightsI[i] = chosenLight;
+                assignedSwitches[i] = chosenSwitch;
                 // Stores the switch's Id, which Awake set equal to its list index, so it can index
                 // LampSwitches and CordRenderers directly.
-                LightIds[i] = LampSwitches[chosenLight].Id;
-                Lights[i].connectedId = LampSwitches[chosenLight].Id;
+                LightIds[i] = LampSwitches[chosenSwitch].Id;
+                Lights[i].connectedId = LampSwitches[chosenSwitch].Id;
             }
             SetSwitchesClientRpc(LightIds, LightStatuses);
         }

@@ -70,13 +70,9 @@ namespace SelroRia.Features
 
             // Pose is 0 to 6 and needs animator triggers "pose0" to "pose6"; mask type 0 or 1
             // indexes MaskObjects; direction 0 to 3 is north, east, south, west.
-            int poseValue = UnityEngine.Random.Range(0, 7);
-            int maskTypeValue = UnityEngine.Random.Range(0, 2);
-            int directionValue = UnityEngine.Random.Range(0, 4);
-
-            Pose = poseValue;
-            MaskType = maskTypeValue;
-            Direction = directionValue;
+            Pose = UnityEngine.Random.Range(0, 7);
+            MaskType = UnityEngine.Random.Range(0, 2);
+            Direction = UnityEngine.Random.Range(0, 4);
 
             // The first manager found is used, so a level is expected to hold one of them.
             StatueManager = FindObjectOfType<MaskStatueManager>();

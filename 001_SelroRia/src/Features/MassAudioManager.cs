@@ -52,7 +52,7 @@ namespace SelroRia.Features
         /// <summary>
         /// Lerps over 1 second from the current volume; progress above 1 is clamped by Mathf.Lerp.
         /// </summary>
-        private IEnumerator AudioFade(AudioSource audio, float audioValue)
+        private IEnumerator AudioFade(AudioSource audio, float targetVolume)
         {
             float time = 0;
             float duration = 1f;
@@ -62,7 +62,7 @@ namespace SelroRia.Features
             {
                 time += Time.deltaTime;
                 float progress = time / duration;
-                audio.volume = Mathf.Lerp(startVolume, audioValue, progress);
+                audio.volume = Mathf.Lerp(startVolume, targetVolume, progress);
                 yield return null;
             }
         }

@@ -36,21 +36,21 @@ internal class PaintingTextureSwitcher : MonoBehaviour
 
     private void SetPainting()
     {
-        var painting = FindObjectsOfType<PaintingTextureSwitcher>();
+        var switchers = FindObjectsOfType<PaintingTextureSwitcher>();
 
         var current = 0;
 
-        foreach (var paint in painting)
+        foreach (var switcher in switchers)
         {
-            if (paint.PaintingSetter) continue;
+            if (switcher.PaintingSetter) continue;
             // Each non-setter painting gets the next counter value, wrapped into its own texture
             // count and clamped to a valid index.
-            var p = current;
-            while (p >= paint.Textures.Count) p -= paint.Textures.Count;
+            var textureIndex = current;
+            while (textureIndex >= switcher.Textures.Count) textureIndex -= switcher.Textures.Count;
 
-            p = Mathf.Clamp(p, 0, paint.Textures.Count - 1);
+            textureIndex = Mathf.Clamp(textureIndex, 0, switcher.Textures.Count - 1);
 
-            paint.Renderer.materials[3].SetTexture("_BaseColorMap", paint.Textures[p]);
+            switcher.Renderer.materials[3].SetTexture("_BaseColorMap", switcher.Textures[textureIndex]);
             current++;
         }
     }

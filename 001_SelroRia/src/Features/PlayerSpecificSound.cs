@@ -18,17 +18,17 @@ internal class PlayerSpecificSound : MonoBehaviour
     /// </summary>
     public void PickAudioToPlay()
     {
-        var play = true;
+        var playBaseClip = true;
         var id = GameNetworkManager.Instance.localPlayerController.playerSteamId;
         foreach (var sound in Sounds)
             if (id == sound.SteamId)
             {
                 AudioSource.PlayOneShot(sound.AudioClip);
-                play = false;
+                playBaseClip = false;
                 break;
             }
 
-        if (play) AudioSource.PlayOneShot(BaseAudioClip);
+        if (playBaseClip) AudioSource.PlayOneShot(BaseAudioClip);
     }
 }
 

@@ -79,17 +79,17 @@ internal class PressureMachineController : NetworkBehaviour
         else
         {
             CheckDelay = 0.5f;
-            bool check = true;
+            bool allStable = true;
             // A single unstable machine makes the whole set unstable.
             foreach (var machine in pressureMachines)
             {
                 if (!machine.IsStable)
                 {
-                    check = false;
+                    allStable = false;
                 }
             }
 
-            AllMachinesStable = check;
+            AllMachinesStable = allStable;
 
             // Sends an RPC only when the combined state changes, which also plays the start or
             // stop sound on clients.
