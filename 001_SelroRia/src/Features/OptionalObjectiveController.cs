@@ -141,11 +141,11 @@ namespace SelroRia.Features
 
                 // 0 always removes every objective. 2 removes them only on levels tagged
                 // "IndoorTrials". Any other value keeps them.
-                int value = SelroRiaPlugin.GetSecondaryValue();
+                int secondaryState = SelroRiaPlugin.GetSecondaryValue();
 
-                if (value == 0)
+                if (secondaryState == (int)Enums.ScanNodeState.Disabled)
                     noOtherObjective = true;
-                else if (value == 2)
+                else if (secondaryState == (int)Enums.ScanNodeState.OnlyOnNonTrial)
                 {
                     SelectableLevel level = RoundManager.Instance.currentLevel;
                     ExtendedLevel currentExtendedLevel = null;
@@ -291,9 +291,9 @@ namespace SelroRia.Features
         }
 
         [ClientRpc]
-        private void SetEnabledObjectiveClientRpc(int value)
+        private void SetEnabledObjectiveClientRpc(int objectiveIndex)
         {
-            CurrentEnabledObjective = value;
+            CurrentEnabledObjective = objectiveIndex;
         }
 
         private void InitialiseObjective()
@@ -335,25 +335,25 @@ namespace SelroRia.Features
             if (RewardSpawned)
                 return;
 
-            int[] rewards = new int[] { BadValueCurrent, MidValueCurrent, GodValueCurrent };
+            int[] weights = new int[] { BadValueCurrent, MidValueCurrent, GodValueCurrent };
 
-            int tempValue = 0;
+            int bandEnd = 0;
             int sum = 0;
             int chosenReward = -1;
 
-            foreach (int i in rewards)
-                sum += i;
+            foreach (int weight in weights)
+                sum += weight;
 
             // Weighted pick: a number in [0, sum) falls into one tier's band. Example with weights
             // 70, 160, 10: sum 240, so 0-69 gives tier 0, 70-229 tier 1 and 230-239 tier 2. If
             // every weight is 0, Range(0, 0) returns 0, no band matches and chosenReward stays -1.
             int randomValue = UnityEngine.Random.Range(0, sum);
 
-            for (int i = 0; i < rewards.Length; i++)
+            for (int i = 0; i < weights.Length; i++)
             {
-                tempValue += rewards[i];
+                bandEnd += weights[i];
 
-                if (randomValue < tempValue)
+                if (randomValue < bandEnd)
                 {
                     chosenReward = i;
                     break;
@@ -378,13 +378,13 @@ namespace SelroRia.Features
             // If chosenReward is -1 no case matches, so item stays null.
             switch (chosenReward)
             {
-                case 0:
+                case (int)Enums.RewardValue.BadReward:
                     item = RewardItemBad;
                     break;
-                case 1:
+                case (int)Enums.RewardValue.MediumReward:
                     item = RewardItemMedium;
                     break;
-                case 2:
+                case (int)Enums.RewardValue.GoodReward:
                     item = RewardItemGood;
                     break;
             }
@@ -394,15 +394,15 @@ namespace SelroRia.Features
             if (GameNetworkManager.Instance.connectedPlayers <= 1)
                 value = (int)(value * soloMultiplier);
 
-            GrabbableObject reward = SpawnItem(item, RewardSpawnTransform, value);
+            SpawnItem(item, RewardSpawnTransform, value);
         }
 
         public GrabbableObject SpawnItem(Item item, Transform parent, int value)
         {
             if (IsServer || IsHost)
             {
-                GameObject GO = GameObject.Instantiate(item.spawnPrefab, parent.position, parent.rotation, parent);
-                GrabbableObject grabbable = GO.GetComponent<GrabbableObject>();
+                GameObject spawnedObject = GameObject.Instantiate(item.spawnPrefab, parent.position, parent.rotation, parent);
+                GrabbableObject grabbable = spawnedObject.GetComponent<GrabbableObject>();
                 // Spawn(false) means the item isn't destroyed with the scene. Parenting is set
                 // again after spawning so the networked transform ends up under the anchor.
                 grabbable.NetworkObject.Spawn(false);
