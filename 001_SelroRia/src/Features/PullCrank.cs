@@ -122,12 +122,10 @@ namespace SelroRia.Features
         private void SetNextLight()
         {
             // Range with ints excludes the upper bound, giving 0 to Lights.Count - 1.
-            int RandLight = UnityEngine.Random.Range(0, Lights.Count);
-            CorrectLight = RandLight;
+            CorrectLight = UnityEngine.Random.Range(0, Lights.Count);
             // The float Range includes both ends, and a new speed is picked after each successful
             // crank.
-            float RandSpeed = UnityEngine.Random.Range(MinMoveSpeed, MaxMoveSpeed);
-            MoveSpeed = RandSpeed;
+            MoveSpeed = UnityEngine.Random.Range(MinMoveSpeed, MaxMoveSpeed);
             UpdateLightClientRpc(CorrectLight, CurrentLight);
         }
 

@@ -68,11 +68,8 @@ namespace SelroRia.Features
             if (ValuesSet) { SetRadioValuesClientRpc(DialState, CorrectDialState); return; }
             ValuesSet = true;
             // Exclusive upper bound, so 0 to 11. The start can already equal the target.
-            int DialStateL = UnityEngine.Random.Range(0, 12);
-            int CorrectDialStateL = UnityEngine.Random.Range(0, 12);
-
-            DialState = DialStateL;
-            CorrectDialState = CorrectDialStateL;
+            DialState = UnityEngine.Random.Range(0, 12);
+            CorrectDialState = UnityEngine.Random.Range(0, 12);
 
             SetRadioValuesClientRpc(DialState, CorrectDialState);
             return;
