@@ -21,7 +21,7 @@ namespace SelroRia.Features
             if (!IsServer) { return; }
             ResearchShipState = SelroRiaPlugin.CurrentSave.GetShipState();
             if (ResearchShipState == 1) { ExplodeShipClientRpc(); }
-            if (ResearchShipState == 2) { VanishShipClientRpc(); }
+            if (ResearchShipState == SelroRia.ResearchShipState.Broken) { VanishShipClientRpc(); }
         }
 
         [ClientRpc]

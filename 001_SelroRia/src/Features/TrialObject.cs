@@ -13,20 +13,20 @@ internal class TrialObject : NetworkBehaviour
         {
             // Value 0 always removes the object, 2 checks the current level's tags, and any other
             // value keeps it.
-            var callback = SelroRiaPlugin.GetTrialValue();
-            switch (callback)
+            var trialValue = SelroRiaPlugin.GetTrialValue();
+            switch (trialValue)
             {
-                case 0:
+                case (int)SelroRia.Enums.ScanNodeState.Disabled:
                     DespawnObject();
                     break;
-                case 2:
-                    var run = RoundManager.Instance.currentLevel;
+                case (int)SelroRia.Enums.ScanNodeState.OnlyOnTrialMoons:
+                    var currentLevel = RoundManager.Instance.currentLevel;
                     LethalLevelLoader.ExtendedLevel? currentExtendedLevel = null;
                     // The last extended level whose scene name matches the current level wins;
                     // with no match the object is kept.
                     foreach (var extendedLevel in LethalLevelLoader.PatchedContent.ExtendedLevels)
                     {
-                        if (extendedLevel.SelectableLevel.sceneName == run.sceneName)
+                        if (extendedLevel.SelectableLevel.sceneName == currentLevel.sceneName)
                         {
                             currentExtendedLevel = extendedLevel;
                         }
