@@ -127,7 +127,7 @@ internal class PressureValvePuzzleController : NetworkBehaviour
 
         // Random.Range with int arguments excludes the upper bound, so this is always 0 and the
         // loop below touches each valve exactly once.
-        int tidyCount = Random.Range(0, 1);
+        int extraPasses = Random.Range(0, 1);
 
         List<int> valveValues = new List<int>();
 
@@ -161,7 +161,7 @@ internal class PressureValvePuzzleController : NetworkBehaviour
         // The pass count is taken before the loop and each pass removes the valve it used, so each
         // valve shifts the target once, either up or down; the target can therefore equal the
         // start value.
-        for (int i = 0, passes = valvesCopy.Count + tidyCount; i < passes; i++)
+        for (int i = 0, passes = valvesCopy.Count + extraPasses; i < passes; i++)
         {
             bool add = Random.Range(0f, 1f) < 0.5f;
             int index = Random.Range(0, valvesCopy.Count);

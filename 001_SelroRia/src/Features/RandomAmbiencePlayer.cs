@@ -79,8 +79,8 @@ namespace SelroRia.Features
             {
                 // An empty AmbienceClips list makes this index out of range and ends this source's
                 // loop.
-                int randomAudio = Random.Range(0, AmbienceTypes[id].AmbienceClips.Count);
-                AmbienceTypes[id].AudioSources[source].PlayOneShot(AmbienceTypes[id].AmbienceClips[randomAudio]);
+                int clipIndex = Random.Range(0, AmbienceTypes[id].AmbienceClips.Count);
+                AmbienceTypes[id].AudioSources[source].PlayOneShot(AmbienceTypes[id].AmbienceClips[clipIndex]);
             }
             // Rescheduled whether or not a sound played, using the cooldown range instead of the
             // initial delay.

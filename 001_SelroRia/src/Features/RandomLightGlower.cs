@@ -43,16 +43,16 @@ namespace SelroRia.Features
             {
                 if (Lights.Count > 0)
                 {
-                    int rand = Random.Range(0, Lights.Count);
-                    LightsGlowing.Add(Lights[rand]);
-                    StartCoroutine(GlowLightCoroutine(Lights[rand]));
+                    int lightIndex = Random.Range(0, Lights.Count);
+                    LightsGlowing.Add(Lights[lightIndex]);
+                    StartCoroutine(GlowLightCoroutine(Lights[lightIndex]));
                     // Moved to LightsGlowing so the same wave cannot pick it again; it returns
                     // only once Lights runs empty.
-                    Lights.Remove(Lights[rand]);
-                    float rand2 = Random.Range(0f, GlowIntervalDelayRandomiser);
+                    Lights.Remove(Lights[lightIndex]);
+                    float extraDelay = Random.Range(0f, GlowIntervalDelayRandomiser);
                     // Picks are spaced GlowIntervalDelay plus up to GlowIntervalDelayRandomiser
                     // seconds, e.g. 2 to 3 seconds by default.
-                    yield return new WaitForSeconds(GlowIntervalDelay + rand2);
+                    yield return new WaitForSeconds(GlowIntervalDelay + extraDelay);
                 }
                 else
                 {

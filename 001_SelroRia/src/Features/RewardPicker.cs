@@ -28,10 +28,10 @@ namespace SelroRia.Features
         /// </summary>
         private void Awake()
         {
-            float euc = TimeOfDay.Instance.luckValue;
-            BadValueGoal -= (int)(8 * (euc * 10));
-            MidValueGoal += (int)(16 * (euc * 10));
-            GodValueGoal += (int)(2 * (euc * 10));
+            float luck = TimeOfDay.Instance.luckValue;
+            BadValueGoal -= (int)(8 * (luck * 10));
+            MidValueGoal += (int)(16 * (luck * 10));
+            GodValueGoal += (int)(2 * (luck * 10));
         }
 
         private void Update()
@@ -83,13 +83,13 @@ namespace SelroRia.Features
             {
                 total += v;
             }
-            // A weight of zero can never be chosen; if all are zero, rand is 0 and no event fires.
-            int rand = UnityEngine.Random.Range(0, total);
+            // A weight of zero can never be chosen; if all are zero, roll is 0 and no event fires.
+            int roll = UnityEngine.Random.Range(0, total);
             int i = 0;
             while (i < values.Length)
             {
                 cumulative += values[i];
-                if (rand < cumulative)
+                if (roll < cumulative)
                 {
                     actions[i].Invoke();
                     return;

@@ -85,26 +85,26 @@ namespace SelroRia.Features
                 AttackTimer = 13f;
                 PreviousAttackId = 1;
                 // Chooses which of the four sprays the hose attack shuts off.
-                int rand = UnityEngine.Random.Range(0, 4);
-                StartCoroutine(HoseDestroyCoroutine(rand));
-                AttackClientRpc(1, rand);
+                int hose = UnityEngine.Random.Range(0, 4);
+                StartCoroutine(HoseDestroyCoroutine(hose));
+                AttackClientRpc(1, hose);
                 AllowDoubleAttack = true;
                 DoubleAttackTimer = 4f;
                 AttacksBeforeHose = 0;
             }
             else
             {
-                bool duplicate = false;
+                bool picked = false;
                 int selected = 0;
                 // Retries until the attack differs from the previous one, so the same non-hose
                 // attack never runs twice in a row.
-                while (!duplicate)
+                while (!picked)
                 {
-                    int rand = UnityEngine.Random.Range(2, 5);
-                    if (rand != PreviousAttackId)
+                    int candidate = UnityEngine.Random.Range(2, 5);
+                    if (candidate != PreviousAttackId)
                     {
-                        selected = rand;
-                        duplicate = true;
+                        selected = candidate;
+                        picked = true;
                     }
                 }
                 // The health term is multiplied by zero, so the timer is always 13 seconds.
@@ -121,8 +121,8 @@ namespace SelroRia.Features
             if (attackId == 1)
             {
                 // Builds animator triggers attackHose0 to attackHose3.
-                string stringId = "attackHose" + hose.ToString();
-                RoachKingAnimator.SetTrigger(stringId);
+                string triggerName = "attackHose" + hose.ToString();
+                RoachKingAnimator.SetTrigger(triggerName);
                 RoachAudiosource.PlayOneShot(RoachAttack1clip);
             }
             if (attackId == 2)

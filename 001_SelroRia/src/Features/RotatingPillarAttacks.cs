@@ -30,8 +30,8 @@ namespace SelroRia.Features
                 SpikeEvent.Invoke();
                 // With the default 0.1 to 0.2 second gaps, five pillars finish within roughly a
                 // second.
-                float Rand = UnityEngine.Random.Range(SpikeDelayTimeMin, SpikeDelayTimeMax);
-                yield return new WaitForSeconds(Rand);
+                float delay = UnityEngine.Random.Range(SpikeDelayTimeMin, SpikeDelayTimeMax);
+                yield return new WaitForSeconds(delay);
             }
         }
     }

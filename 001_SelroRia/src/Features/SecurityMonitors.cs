@@ -80,7 +80,7 @@ public class SecurityMonitors : NetworkBehaviour
     private void SwitchDoorsServerRpc()
     {
         if (Finished) return;
-        var sound = 0;
+        int sound;
         // Pressing switch on the open monitor closes it (-1), pressing with none open opens the
         // selected one, and any other selection only plays the fail sound.
         if (MonitorOpen == SelectedMonitor)
@@ -129,11 +129,11 @@ public class SecurityMonitors : NetworkBehaviour
     }
 
     [ClientRpc]
-    private void UpdatePuzzleClientRpc(int monitorOpen, bool value, int sound)
+    private void UpdatePuzzleClientRpc(int monitorOpen, bool starting, int sound)
     {
         // Only the start call passes true, which enables the triggers and plays the start clip
         // once.
-        if (value)
+        if (starting)
         {
             IncreaseTrigger.interactable = true;
             DecreaseTrigger.interactable = true;

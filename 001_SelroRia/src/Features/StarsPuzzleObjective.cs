@@ -167,13 +167,13 @@ namespace SelroRia.Features
         }
 
         [ClientRpc]
-        void SetStarValuesClientRpc(float[] startPositions)
+        void SetStarValuesClientRpc(float[] possibleStarPositions)
         {
             if (!IsClient && !IsHost) return;
 
-            for (int i = 0; i < startPositions.Length; i++)
+            for (int i = 0; i < possibleStarPositions.Length; i++)
             {
-                PossibleStarPositions[i] = startPositions[i];
+                PossibleStarPositions[i] = possibleStarPositions[i];
             }
 
             // The first target is pair 0; later pairs are picked by StarFoundClientRpc after each
@@ -354,17 +354,17 @@ namespace SelroRia.Features
 			Quaternion target = Quaternion.Euler(StarPositions[0], StarPositions[1], 0);
 			var angle = Quaternion.Angle(source, target);
 
-			var angle2 = angle;
+			var lightWidth = angle;
 
 			// Maps 0..180 degrees linearly to the spot width: 0 gives 2, 90 gives about 13.35, 180
 			// gives 24.7.
-			angle2 = ((MaximumLightWidth - MinimumLightWidth) / 180) * angle2 + MinimumLightWidth;
+			lightWidth = ((MaximumLightWidth - MinimumLightWidth) / 180) * lightWidth + MinimumLightWidth;
 
 			// This uses the width from the previous line, not the raw angle; with both intensity
 			// limits at 800 the result is always 800.
-			float calculatedIntensity = ((((MinimumLightIntensity - MaximumLightIntensity) / 180) * angle2 - MinimumLightIntensity) * -1);
+			float calculatedIntensity = ((((MinimumLightIntensity - MaximumLightIntensity) / 180) * lightWidth - MinimumLightIntensity) * -1);
 
-			TowerLight.spotAngle = angle2;
+			TowerLight.spotAngle = lightWidth;
 
 			if (LightChangeAllowed)
 			{
