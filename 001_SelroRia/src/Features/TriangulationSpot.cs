@@ -182,9 +182,6 @@ namespace SelroRia.Features
             {
                 SelroRiaPlugin.CurrentSave.SetMoonTriangulated(MoonToTriangulate);
 
-                bool checkAllTriangulated = false;
-                bool unlockShip = false;
-                bool shipCrashed = false;
                 int[] hintMoons = new int[2] { -1, -1 };
                 // The first two saved entries become the hint. A missing entry stays -1, which the
                 // hint text shows as a blank.
@@ -196,13 +193,13 @@ namespace SelroRia.Features
                 if (currentTriangulated.Count > 1)
                     hintMoons[1] = currentTriangulated[1];
 
-                checkAllTriangulated = SelroRiaPlugin.CurrentSave.CheckIfAllTriangulated();
+                bool allTriangulated = SelroRiaPlugin.CurrentSave.CheckIfAllTriangulated();
                 // The special destination unlocks only on the placement that completes the set
                 // while the ship state is still 0.
-                unlockShip = checkAllTriangulated && SelroRiaPlugin.CurrentSave.GetShipState() == 0;
+                bool unlockShip = allTriangulated && SelroRiaPlugin.CurrentSave.GetShipState() == 0;
                 // Read separately from unlockShip. Ship state 2 makes the tip say there is nothing
                 // to triangulate.
-                shipCrashed = SelroRiaPlugin.CurrentSave.GetShipState() == 2;
+                bool shipCrashed = SelroRiaPlugin.CurrentSave.GetShipState() == ResearchShipState.Broken;
 
                 if (unlockShip)
                 {

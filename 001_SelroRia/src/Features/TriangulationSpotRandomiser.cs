@@ -28,12 +28,11 @@ namespace SelroRia.Features
                 Debug.Log("NETWORKSPAWN ON THE SERVER");
                 TriangulationSpotSeed = SelroRiaPlugin.CurrentSave.GetTriangulationSpotSeed();
 
-                int place = 0;
                 System.Random rnd = new System.Random(TriangulationSpotSeed);
-                // Next's upper bound is exclusive, so place always falls within 0..Count-1.
-                place = rnd.Next(0, TriangulationSpots.Count);
+                // Next's upper bound is exclusive, so keptSpot always falls within 0..Count-1.
+                int keptSpot = rnd.Next(0, TriangulationSpots.Count);
                 Debug.Log("GONNA DO THE THEING");
-               StartCoroutine(DelayCoroutine(place));
+               StartCoroutine(DelayCoroutine(keptSpot));
             }
         }
 
@@ -43,7 +42,7 @@ namespace SelroRia.Features
             PlayersLoaded++;
         }
 
-        IEnumerator DelayCoroutine(int randomSpot)
+        IEnumerator DelayCoroutine(int keptSpot)
         {
             Debug.Log("START OF COROUTINE");
             // Wait until all instances are fully spawned
@@ -61,15 +60,15 @@ namespace SelroRia.Features
             }
 
             Debug.Log("END OF COROUTINE");
-            DestroyExtraTriangulationSpots(randomSpot);
+            DestroyExtraTriangulationSpots(keptSpot);
         }
 
-        void DestroyExtraTriangulationSpots(int spot)
+        void DestroyExtraTriangulationSpots(int keptSpot)
         {
             for (int i = 0; i < TriangulationSpots.Count; i++)
             {
                 Debug.Log("HEY WE ARE TRYING TO DELETE THINGS");
-                if (i != spot)
+                if (i != keptSpot)
                 {
                     TriangulationSpots[i].NetworkObject.Despawn();
                 }

@@ -53,21 +53,21 @@ namespace SelroRia.Features
         }
 
         [ClientRpc]
-        void DoInteractEffectClientRpc(int trigger, bool disableTrigger)
+        void DoInteractEffectClientRpc(int entryIndex, bool disableTrigger)
         {
             if (disableTrigger)
                 Trigger.interactable = false;
 
-            Trigger.hoverTip = $"{TriggerString} ({trigger + 1}/{InteractEntries.Count}) : [E]";
+            Trigger.hoverTip = $"{TriggerString} ({entryIndex + 1}/{InteractEntries.Count}) : [E]";
 
             // IsBool chooses SetBool(true), which stays set, over SetTrigger, which fires once.
             if (IsBool)
-                AttachedAnimator?.SetBool(InteractEntries[trigger].AnimationString, true);
+                AttachedAnimator?.SetBool(InteractEntries[entryIndex].AnimationString, true);
             else
-                AttachedAnimator?.SetTrigger(InteractEntries[trigger].AnimationString);
+                AttachedAnimator?.SetTrigger(InteractEntries[entryIndex].AnimationString);
 
 
-            InteractEntries[trigger].EntryEvent.Invoke();
+            InteractEntries[entryIndex].EntryEvent.Invoke();
         }
     }
 
