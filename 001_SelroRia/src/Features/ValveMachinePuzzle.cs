@@ -114,11 +114,11 @@ namespace SelroRia.Features
             if (!Finished)
             {
                 PickValveToPop();
-                float rand = Random.Range(ValvePopTimeMin, ValvePopTimeMax);
+                float nextDelay = Random.Range(ValvePopTimeMin, ValvePopTimeMax);
                 // With 8 valves the threshold is (8 / 4) * 3 = 6, so while 7 or 8 are closed the
                 // next pop comes twice as fast.
-                if (ValveAmountClosed > (ValveAmount / 4) * 3) rand /= 2f;
-                StartCoroutine(PopValveCoroutine(rand));
+                if (ValveAmountClosed > (ValveAmount / 4) * 3) nextDelay /= 2f;
+                StartCoroutine(PopValveCoroutine(nextDelay));
             }
         }
 
@@ -138,8 +138,8 @@ namespace SelroRia.Features
                 {
                     Started = true;
                     StartMachineClientRpc();
-                    float rand = Random.Range(ValvePopTimeMin, ValvePopTimeMax);
-                    StartCoroutine(PopValveCoroutine(rand));
+                    float firstDelay = Random.Range(ValvePopTimeMin, ValvePopTimeMax);
+                    StartCoroutine(PopValveCoroutine(firstDelay));
                 }
             }
         }
@@ -158,12 +158,12 @@ namespace SelroRia.Features
             bool canPop = unpoppedIds.Count > 0;
             if (canPop)
             {
-                int rand = Random.Range(0, unpoppedIds.Count);
-                int valve = unpoppedIds[rand];
-                unpoppedIds.RemoveAt(rand);
-                poppedIds.Add(valve);
+                int slot = Random.Range(0, unpoppedIds.Count);
+                int valveId = unpoppedIds[slot];
+                unpoppedIds.RemoveAt(slot);
+                poppedIds.Add(valveId);
                 ValveAmountClosed -= 1;
-                PopValveClientRpc(valve);
+                PopValveClientRpc(valveId);
             }
         }
 

@@ -35,10 +35,10 @@ namespace SelroRia.Features
             // more visible as the player moves away.
             if (InverseEffect)
             {
-                float a = MinDistance;
-                float b = MaxDistance;
-                MaxDistance = a;
-                MinDistance = b;
+                float oldMin = MinDistance;
+                float oldMax = MaxDistance;
+                MaxDistance = oldMin;
+                MinDistance = oldMax;
             }
         }
 

@@ -25,18 +25,17 @@ namespace SelroRia.Features
         {
             if (IsServer)
             {
-                int value = 0;
                 bool hint = false;
                 // Example: 5 - 20 + 3 = -12, wrapped to 12 on a 24-position dial. Results of 24 or
                 // more are not wrapped.
-                value = Knobs[0].CorrectKnobState - Knobs[1].CorrectKnobState + Knobs[2].CorrectKnobState;
-                if (value < 0)
+                int bigValue = Knobs[0].CorrectKnobState - Knobs[1].CorrectKnobState + Knobs[2].CorrectKnobState;
+                if (bigValue < 0)
                 {
-                    value += 24;
+                    bigValue += 24;
                     // The hint is shown only when the raw sum went negative and needed wrapping.
                     hint = true;
                 }
-                BigKnob.SetSpecificKnobValue(value);
+                BigKnob.SetSpecificKnobValue(bigValue);
                 SetClientStuffClientRpc(hint);
             }
         }
@@ -69,27 +68,27 @@ namespace SelroRia.Features
         {
             if (IsServer)
             {
-                bool all = true;
+                bool allCorrect = true;
                 foreach (FaultyKnob knob in Knobs)
                 {
                     if (!knob.IsCorrect)
                     {
-                        all = false;
+                        allCorrect = false;
                         break;
                     }
                 }
-                if (!BigKnob.IsCorrect) all = false;
+                if (!BigKnob.IsCorrect) allCorrect = false;
 
                 // Only a fully correct set is sent; a wrong set never resets CanFinish back to
                 // false.
-                if (all) SetButtonSpamCanFinishClientRpc(true);
+                if (allCorrect) SetButtonSpamCanFinishClientRpc(true);
             }
         }
 
         [ClientRpc]
-        void SetButtonSpamCanFinishClientRpc(bool can)
+        void SetButtonSpamCanFinishClientRpc(bool canFinish)
         {
-            ButtonSpamObjective.CanFinish = can;
+            ButtonSpamObjective.CanFinish = canFinish;
         }
 
         public void OpenVault()

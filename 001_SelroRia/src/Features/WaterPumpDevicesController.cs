@@ -55,9 +55,9 @@ namespace SelroRia.Features
 				numerals[i] = numeral;
 				WaterPumpRequiredLevels.Add(numeral);
 			}
-			int modifier = UnityEngine.Random.Range(0, ModifierMessages.Count);
+			int messageIndex = UnityEngine.Random.Range(0, ModifierMessages.Count);
 			// Each case is the net shift its message describes, e.g. "II less ... add I" gives -1.
-			switch (modifier)
+			switch (messageIndex)
 			{
 				case 0:
 					Modifier = -1;
@@ -79,18 +79,17 @@ namespace SelroRia.Features
 			{
 				// The goal includes the shift while the displayed numeral does not, e.g. shown V
 				// with modifier +1 needs state 6.
-				int newNumeral = WaterPumpRequiredLevels[i] + Modifier;
-				WaterPumpDevices[i].WaterHeightStateGoal = newNumeral;
+				WaterPumpDevices[i].WaterHeightStateGoal = WaterPumpRequiredLevels[i] + Modifier;
 			}
 			// Clients receive the unshifted numerals and the message index, so they show the
 			// riddle and never the solved goals.
-			SetObjectiveVisualsClientRpc(modifier, numerals);
+			SetObjectiveVisualsClientRpc(messageIndex, numerals);
 		}
 
 		[ClientRpc]
-		void SetObjectiveVisualsClientRpc(int modifier, int[] numerals)
+		void SetObjectiveVisualsClientRpc(int messageIndex, int[] numerals)
 		{
-			ModifierText.text = ModifierMessages[modifier];
+			ModifierText.text = ModifierMessages[messageIndex];
 			for (int i = 0; i < WaterPumpDevices.Count; i++)
 			{
 				// Indexes the Roman table by value; numerals stays within 1..9, so "-" at index 0

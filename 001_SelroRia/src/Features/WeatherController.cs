@@ -23,11 +23,11 @@ namespace SelroRia.Features
         public void FindObjectsInScene()
         {
             WeatherObject[] allSceneObjects = UnityEngine.Object.FindObjectsByType<WeatherObject>(FindObjectsSortMode.None);
-            foreach (WeatherObject obj in allSceneObjects)
+            foreach (WeatherObject sceneObject in allSceneObjects)
             {
-                if (WeatherName == obj.WeatherName)
+                if (WeatherName == sceneObject.WeatherName)
                 {
-                    WeatherObjects.Add(obj);
+                    WeatherObjects.Add(sceneObject);
                 }
             }
         }
