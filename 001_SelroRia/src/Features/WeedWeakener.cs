@@ -131,11 +131,11 @@ namespace SelroRia.Features
 			}
 			else if (killingWeed.Item1 != -1)
 			{
-				Matrix4x4 wowMatrix = moldManager.grassInstancer.Batches[killingWeed.Item1][killingWeed.Item2];
+				Matrix4x4 weedMatrix = moldManager.grassInstancer.Batches[killingWeed.Item1][killingWeed.Item2];
 				// Mold is removed once its X scale drops below 0.5, a much lower threshold than
 				// for cadaver plants; as with plants, only the owner removes it and tells the
 				// others.
-				if (ExtractScaleFromMatrix(wowMatrix).x < 0.5f && IsOwner)
+				if (ExtractScaleFromMatrix(weedMatrix).x < 0.5f && IsOwner)
                 {
 					Vector3 pos = moldManager.grassInstancer.Batches[killingWeed.Item1][killingWeed.Item2].GetPosition();
 					KillWeedRpc(pos);
@@ -145,7 +145,7 @@ namespace SelroRia.Features
 				else
                 {	
 					moldManager.grassInstancer.Batches[killingWeed.Item1][killingWeed.Item2] =
-						ResizeMatrix(wowMatrix, ShroudKillSpeed);
+						ResizeMatrix(weedMatrix, ShroudKillSpeed);
 				}
 			}
 			TrySprayingWeedKillerOnLocalPlayer();
@@ -320,12 +320,12 @@ namespace SelroRia.Features
 				nearPos = hit.position;
 			}
 
-            int result = moldManager.GetAllMoldPositionsInRadius(nearPos, Distance, true);
-			if (result > 0)
+            int moldCount = moldManager.GetAllMoldPositionsInRadius(nearPos, Distance, true);
+			if (moldCount > 0)
 			{
 				float nearestDistance = 2000;
 				int nearestMoldIndex = 0;
-				for (int k = 0; k < result; k++)
+				for (int k = 0; k < moldCount; k++)
 				{
 					float thisDist = (nearPos - moldManager.grassInstancer.batchedPositions[moldManager.moldPositions[k]]).magnitude;
 					if (thisDist < nearestDistance)

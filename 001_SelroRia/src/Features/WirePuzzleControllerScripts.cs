@@ -54,34 +54,33 @@ namespace SelroRia.Features
         {
             for (int i = 0; i < Wires.Count; i++)
             {
-                int rand = UnityEngine.Random.Range(0, WireMaterials.Count);
-                WireMaterialIds[i] = rand;
+                WireMaterialIds[i] = UnityEngine.Random.Range(0, WireMaterials.Count);
 
-                bool check = false;
+                bool picked = false;
                 int randLabel = 0;
-                while (!check)
+                while (!picked)
                 {
                     randLabel = UnityEngine.Random.Range(0, Labels.Count);
                     // The check is against the whole array, still zero-filled for wires not yet
                     // assigned. Index 0 can therefore never be picked, and Labels needs at least
                     // Wires.Count + 1 entries.
-                    if (!WireLabelIds.Contains(randLabel)) { check = true; }
+                    if (!WireLabelIds.Contains(randLabel)) { picked = true; }
                 }
                 WireLabelIds[i] = randLabel;
             }
 
             for (int i = 0; i < Hazards.Count; i++)
             {
-                bool check = false;
-                int rand = 0;
-                while (!check)
+                bool picked = false;
+                int wireIndex = 0;
+                while (!picked)
                 {
-                    rand = UnityEngine.Random.Range(0, Wires.Count);
+                    wireIndex = UnityEngine.Random.Range(0, Wires.Count);
                     // The check is against the hazards already assigned, so each gets a distinct
                     // wire. Hazards.Count must not exceed Wires.Count or the loop never ends.
-                    if (!WireHazardIds.Take(i).Contains(rand)) { check = true; }
+                    if (!WireHazardIds.Take(i).Contains(wireIndex)) { picked = true; }
                 }
-                WireHazardIds[i] = rand;
+                WireHazardIds[i] = wireIndex;
                 Hazards[i].WireHazardId = i;
             }
 

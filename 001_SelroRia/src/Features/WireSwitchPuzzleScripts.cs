@@ -66,23 +66,23 @@ namespace SelroRia.Features
         [ServerRpc]
         private void InitialisePuzzleServerRpc()
         {
-            List<int> list = new List<int>();
+            List<int> usedIndices = new List<int>();
             foreach (WeirdPuzzleSwitchButton button in middleButtons)
             {
-                bool check = false;
+                bool linked = false;
                 // The loop retries until it finds an unused index whose partner has no ExtraButton
                 // yet. If there are fewer such buttons than middleButtons, it never ends.
-                while (!check)
+                while (!linked)
                 {
-                    int rand = UnityEngine.Random.Range(0, availableButtons.Count);
-                    if (!list.Contains(rand) && availableButtons[rand].OtherWeirdButton.ExtraButton == null)
+                    int partnerIndex = UnityEngine.Random.Range(0, availableButtons.Count);
+                    if (!usedIndices.Contains(partnerIndex) && availableButtons[partnerIndex].OtherWeirdButton.ExtraButton == null)
                     {
-                        list.Add(rand);
+                        usedIndices.Add(partnerIndex);
                         // The link is set both ways: the available button flips the middle one as
                         // its extra, and the middle one flips it back as its other.
-                        availableButtons[rand].ExtraButton = button;
-                        button.OtherWeirdButton = availableButtons[rand];
-                        check = true;
+                        availableButtons[partnerIndex].ExtraButton = button;
+                        button.OtherWeirdButton = availableButtons[partnerIndex];
+                        linked = true;
                     }
                 }
             }
@@ -119,7 +119,7 @@ namespace SelroRia.Features
 
         void CheckCombination()
         {
-            bool check = true;
+            bool allPressed = true;
 
             // Any check marks the board as started, even if not all buttons are pressed.
             Started = true;
@@ -127,11 +127,11 @@ namespace SelroRia.Features
             {
                 if (!button.Pressed)
                 {
-                    check = false;
+                    allPressed = false;
                 }
             }
 
-            if (check)
+            if (allPressed)
             {
                 CompletePuzzle();
             }
