@@ -70,9 +70,9 @@ namespace SelroRia.Items
             if (__rpc_exec_stage != __RpcExecStage.Execute && (NetworkManager.IsServer || NetworkManager.IsHost))
             {
                 var writer = __beginSendClientRpc(1801758241u, default, RpcDelivery.Reliable);
-                bool flag = (object)moon != null;
-                writer.WriteValueSafe(in flag, default);
-                if (flag)
+                bool hasMoon = (object)moon != null;
+                writer.WriteValueSafe(in hasMoon, default);
+                if (hasMoon)
                     writer.WriteValueSafe(moon, false);
                 __endSendClientRpc(ref writer, 1801758241u, default, RpcDelivery.Reliable);
             }
@@ -117,13 +117,13 @@ namespace SelroRia.Items
 
             // Reads in the same order the sender wrote: the flag first, then the string only if
             // the flag is set.
-            reader.ReadValueSafe(out bool flag, default);
-            string str = null;
-            if (flag)
-                reader.ReadValueSafe(out str, false);
+            reader.ReadValueSafe(out bool hasMoon, default);
+            string moon = null;
+            if (hasMoon)
+                reader.ReadValueSafe(out moon, false);
 
             target.__rpc_exec_stage = __RpcExecStage.Execute;
-            ((FailsafeFloppyDisc)target).UnlockFailsafeMoonsClientRpc(str);
+            ((FailsafeFloppyDisc)target).UnlockFailsafeMoonsClientRpc(moon);
             target.__rpc_exec_stage = __RpcExecStage.None;
         } // client receives from server
         protected override string __getTypeName() => nameof(FailsafeFloppyDisc);

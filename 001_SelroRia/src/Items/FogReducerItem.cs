@@ -78,11 +78,11 @@ namespace SelroRia.Items
         }
         private void AddReducerToRadar()
         {
-            string text = StartOfRound.Instance.mapScreen.AddTransformAsTargetToRadar(transform, "Clear skies", true);
+            string radarName = StartOfRound.Instance.mapScreen.AddTransformAsTargetToRadar(transform, "Clear skies", true);
             // The header is changed only when the radar gives back a name.
-            if (!string.IsNullOrEmpty(text))
+            if (!string.IsNullOrEmpty(radarName))
             {
-                gameObject.GetComponentInChildren<ScanNodeProperties>().headerText = text;
+                gameObject.GetComponentInChildren<ScanNodeProperties>().headerText = radarName;
             }
             StartOfRound.Instance.mapScreen.SyncOrderOfRadarBoostersInList();
         }

@@ -339,12 +339,12 @@ namespace SelroRia.Items
         }
 
         [ClientRpc]
-        void OrbitCheckClientRpc(bool value)
+        void OrbitCheckClientRpc(bool inOrbit)
         {
             NetworkManager networkManager = base.NetworkManager;
             if (networkManager != null && networkManager.IsListening && (networkManager.IsClient || networkManager.IsHost))
             {
-                IsInOrbit = value;
+                IsInOrbit = inOrbit;
             }
         }
 
@@ -383,8 +383,8 @@ namespace SelroRia.Items
                 }
 
                 // Playing random bleeding clip
-                int rand = UnityEngine.Random.Range(0, BleedingClips.Count);
-                Player.itemAudio.PlayOneShot(BleedingClips[rand]);
+                int clipIndex = UnityEngine.Random.Range(0, BleedingClips.Count);
+                Player.itemAudio.PlayOneShot(BleedingClips[clipIndex]);
             }
 
             yield return new WaitForSeconds(2f);
@@ -397,8 +397,8 @@ namespace SelroRia.Items
                 }
 
                 // Playing random bleeding clip
-                int rand = UnityEngine.Random.Range(0, BleedingClips.Count);
-                Player.itemAudio.PlayOneShot(BleedingClips[rand]);
+                int clipIndex = UnityEngine.Random.Range(0, BleedingClips.Count);
+                Player.itemAudio.PlayOneShot(BleedingClips[clipIndex]);
             }
 
             yield return new WaitForSeconds(1.2f);
@@ -411,8 +411,8 @@ namespace SelroRia.Items
                 }
 
                 // Playing random bleeding clip
-                int rand = UnityEngine.Random.Range(0, BleedingClips.Count);
-                Player.itemAudio.PlayOneShot(BleedingClips[rand]);
+                int clipIndex = UnityEngine.Random.Range(0, BleedingClips.Count);
+                Player.itemAudio.PlayOneShot(BleedingClips[clipIndex]);
             }
 
             yield return new WaitForSeconds(2f);
@@ -425,8 +425,8 @@ namespace SelroRia.Items
                 }
 
                 // Playing random bleeding clip
-                int rand = UnityEngine.Random.Range(0, BleedingClips.Count);
-                Player.itemAudio.PlayOneShot(BleedingClips[rand]);
+                int clipIndex = UnityEngine.Random.Range(0, BleedingClips.Count);
+                Player.itemAudio.PlayOneShot(BleedingClips[clipIndex]);
             }
 
             yield return new WaitForSeconds(3f);
@@ -447,14 +447,14 @@ namespace SelroRia.Items
         /// </summary>
         IEnumerator InternalBleedingCoroutine(PlayerControllerB Player)
         {
-            int bleedInterval = 14;
-            while (bleedInterval > 0)
+            int hitsLeft = 14;
+            while (hitsLeft > 0)
             {
                 yield return new WaitForSeconds(0.8f);
 
                 // Playing random bleeding clip
-                int rand = UnityEngine.Random.Range(0, BleedingClips.Count);
-                Player.itemAudio.PlayOneShot(BleedingClips[rand]);
+                int clipIndex = UnityEngine.Random.Range(0, BleedingClips.Count);
+                Player.itemAudio.PlayOneShot(BleedingClips[clipIndex]);
 
                 if (Player.health > 0)
                     Player.DamagePlayer(12, true, true, CauseOfDeath.Crushing);
@@ -470,11 +470,11 @@ namespace SelroRia.Items
                     // the health check on their next hit instead.
                     if (Player.isPlayerDead)
                     {
-                        bleedInterval = 0;
+                        hitsLeft = 0;
                     }
                 }
 
-                bleedInterval--;
+                hitsLeft--;
             }
 
             // The player is removed one frame later, so drinking in the same frame cannot restart
@@ -516,8 +516,8 @@ namespace SelroRia.Items
                 yield return new WaitForSeconds(0.9f);
 
                 // Playing random boiling sound
-                int rand = UnityEngine.Random.Range(0, BoilingClips.Count);
-                Player.itemAudio.PlayOneShot(BoilingClips[rand]);
+                int clipIndex = UnityEngine.Random.Range(0, BoilingClips.Count);
+                Player.itemAudio.PlayOneShot(BoilingClips[clipIndex]);
 
                 if (GameNetworkManager.Instance.localPlayerController == Player)
                     HUDManager.Instance.DisplayStatusEffect("BLOOD REACHING DANGEROUS TEMPERATURE LEVELS!!!");
@@ -549,8 +549,8 @@ namespace SelroRia.Items
                 yield return new WaitForSeconds(0.4f);
 
                 // Playing random boiling sound
-                int rand = UnityEngine.Random.Range(0, BoilingClips.Count);
-                Player.itemAudio.PlayOneShot(BoilingClips[rand]);
+                int clipIndex = UnityEngine.Random.Range(0, BoilingClips.Count);
+                Player.itemAudio.PlayOneShot(BoilingClips[clipIndex]);
 
                 if (GameNetworkManager.Instance.localPlayerController == Player)
                     HUDManager.Instance.DisplayStatusEffect("BLOOD REACHING LETHAL TEMPERATURE LEVELS!!!");
@@ -614,7 +614,7 @@ namespace SelroRia.Items
                 // spawn.
                 Transform spawnTransform = Player.transform;
                 spawnTransform.position += Vector3.up;
-                GrabbableObject item = SpawnItem(this.itemProperties, spawnTransform);
+                SpawnItem(this.itemProperties, spawnTransform);
                 PlayersBloodSequence.Remove(Player);
             }
         }
@@ -651,8 +651,8 @@ namespace SelroRia.Items
 
             if (found)
             {
-                int randInt = UnityEngine.Random.Range(0, StartOfRound.Instance.playerRagdolls.Count);
-                PreviousPlayerController.KillPlayer(Vector3.zero, true, CauseOfDeath.Crushing, randInt);
+                int ragdollIndex = UnityEngine.Random.Range(0, StartOfRound.Instance.playerRagdolls.Count);
+                PreviousPlayerController.KillPlayer(Vector3.zero, true, CauseOfDeath.Crushing, ragdollIndex);
             }
         }
 
