@@ -80,13 +80,11 @@ namespace SelroRia.Items
         }
         private void PlayIdleAnimation()
         {
-            string walk = "";//anim Name
-
             // The upper bound is exclusive; an empty IdleAnimationStrings list makes the index 0
             // and the lookup throws.
             int index = UnityEngine.Random.Range(0, IdleAnimationStrings.Count);
-            walk = IdleAnimationStrings[index];
-            PlayIdleAnimationClientRpc(walk);
+            string animationName = IdleAnimationStrings[index];
+            PlayIdleAnimationClientRpc(animationName);
         }
 
         [ClientRpc]
@@ -151,27 +149,27 @@ namespace SelroRia.Items
 
                 // noiseSFXFar is indexed with the same number, so it must be at least as long as
                 // noiseSFX when noiseAudioFar is set.
-                int num = this.noisemakerRandom.Next(0, this.noiseSFX.Length);
+                int clipIndex = this.noisemakerRandom.Next(0, this.noiseSFX.Length);
                 // Next excludes its upper bound. For example, min 0.8 and max 1.0 give 80..99, so
                 // 0.80 to 0.99. A max below the min throws.
-                float num2 = (float)this.noisemakerRandom.Next((int)(this.minLoudness * 100f), (int)(this.maxLoudness * 100f)) / 100f;
-                float num3 = (float)this.noisemakerRandom.Next((int)(this.minPitch * 100f), (int)(this.maxPitch * 100f)) / 100f;
-                this.noiseAudio.pitch = num3;
-                this.noiseAudio.PlayOneShot(this.noiseSFX[num], num2);
+                float loudness = this.noisemakerRandom.Next((int)(this.minLoudness * 100f), (int)(this.maxLoudness * 100f)) / 100f;
+                float pitch = this.noisemakerRandom.Next((int)(this.minPitch * 100f), (int)(this.maxPitch * 100f)) / 100f;
+                this.noiseAudio.pitch = pitch;
+                this.noiseAudio.PlayOneShot(this.noiseSFX[clipIndex], loudness);
                 if (this.noiseAudioFar != null)
                 {
-                    this.noiseAudioFar.pitch = num3;
-                    this.noiseAudioFar.PlayOneShot(this.noiseSFXFar[num], num2);
+                    this.noiseAudioFar.pitch = pitch;
+                    this.noiseAudioFar.PlayOneShot(this.noiseSFXFar[clipIndex], loudness);
                 }
                 if (this.triggerAnimator != null)
                 {
                     this.triggerAnimator.SetTrigger("playAnim");
                 }
                 
-                WalkieTalkie.TransmitOneShotAudio(this.noiseAudio, this.noiseSFX[num], num2);
+                WalkieTalkie.TransmitOneShotAudio(this.noiseAudio, this.noiseSFX[clipIndex], loudness);
                 // The noise reaches listeners within noiseRange. The flag is true only inside the
                 // elevator with the hangar doors closed.
-                RoundManager.Instance.PlayAudibleNoise(base.transform.position, this.noiseRange, num2, 0, this.isInElevator && StartOfRound.Instance.hangarDoorsClosed, 0);
+                RoundManager.Instance.PlayAudibleNoise(base.transform.position, this.noiseRange, loudness, 0, this.isInElevator && StartOfRound.Instance.hangarDoorsClosed, 0);
                 // Only plushies whose minimum loudness is at least 0.6 count as a loud noise for
                 // the holder.
                 if (this.minLoudness >= 0.6f && this.playerHeldBy != null)
