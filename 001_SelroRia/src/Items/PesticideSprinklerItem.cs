@@ -58,9 +58,9 @@ namespace SelroRia.Items
         /// 0.967 per call. Scale is clamped to [0.001, 10], so it never reaches zero. The rebuilt
         /// matrix drops any projective row and keeps only rotation, scale and translation.
         /// </summary>
-        public static Matrix4x4 ResizeMatrix(Matrix4x4 yourMatrix, float shrinkSpeed, bool shrink = true)
+        public static Matrix4x4 ResizeMatrix(Matrix4x4 matrix, float shrinkSpeed, bool shrink = true)
         {
-            Matrix4x4 originalMatrix = yourMatrix;
+            Matrix4x4 originalMatrix = matrix;
 
             //strip scale and save position
             Vector3 position = originalMatrix.GetColumn(3);
@@ -460,8 +460,8 @@ namespace SelroRia.Items
             // the NavMesh when one lies within 30 units. Successive pulses therefore spread across
             // the area.
             float randomRadius = Random.Range(0f, AffectedDistance / 2f);
-            Vector3 randomUnitSphere = position + Random.onUnitSphere * randomRadius;
-            if (NavMesh.SamplePosition(randomUnitSphere, out NavMeshHit hit, 30f, -1))
+            Vector3 randomPoint = position + Random.onUnitSphere * randomRadius;
+            if (NavMesh.SamplePosition(randomPoint, out NavMeshHit hit, 30f, NavMesh.AllAreas))
             {
                 position = hit.position;
             }
@@ -525,8 +525,8 @@ namespace SelroRia.Items
             }
             Vector3 position = transform.position;
             float randomRadius = Random.Range(0f, AffectedDistance / 2f);
-            Vector3 randomUnitSphere = position + Random.onUnitSphere * randomRadius;
-            if (NavMesh.SamplePosition(randomUnitSphere, out NavMeshHit hit, 30f, -1))
+            Vector3 randomPoint = position + Random.onUnitSphere * randomRadius;
+            if (NavMesh.SamplePosition(randomPoint, out NavMeshHit hit, 30f, NavMesh.AllAreas))
             {
                 position = hit.position;
             }
