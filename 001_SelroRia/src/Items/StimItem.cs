@@ -100,16 +100,16 @@ namespace SelroRia.Items
             {
                 return;
             }
-            string text = "Uses";
+            string tooltip;
             if (!(Uses > 0))
             {
-                text = "No uses left";
+                tooltip = "No uses left";
             }
             else
             {
-                text = string.Format("{0} uses left", Uses);
+                tooltip = string.Format("{0} uses left", Uses);
             }
-            HUDManager.Instance.ChangeControlTip(2, text, false);
+            HUDManager.Instance.ChangeControlTip(2, tooltip, false);
         }
 
         private System.Collections.IEnumerator DrunkenNessSpeedCoroutine()

@@ -76,10 +76,10 @@ namespace SelroRia.Items
           
         }
 
-        private void StartSearchingWithDevice(bool value)
+        private void StartSearchingWithDevice(bool search)
         {
-            Searching = value;
-            if(value)
+            Searching = search;
+            if(search)
             {
                 if(Spot == null)
                 {
