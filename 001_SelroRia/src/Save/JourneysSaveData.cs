@@ -100,13 +100,13 @@ namespace SelroRia.Save
         /// <summary>
         /// No bounds check, so an index outside 0–4 throws.
         /// </summary>
-        public bool GetTicketInserted(int value)
+        public bool GetTicketInserted(int ticketIndex)
         {
-            return _InsertedTrialTickets[value];
+            return _InsertedTrialTickets[ticketIndex];
         }
 
-        public void SetTicketInserted(int value) {
-            _InsertedTrialTickets[value] = true;
+        public void SetTicketInserted(int ticketIndex) {
+            _InsertedTrialTickets[ticketIndex] = true;
         }
 
         public int GetCrashDay()
@@ -172,8 +172,7 @@ namespace SelroRia.Save
             }
             else
             {
-                int new_value = days - _CurrentDaysPassed;
-                _DaysPassed += new_value;
+                _DaysPassed += days - _CurrentDaysPassed;
                 _CurrentDaysPassed = days;
             }
         }
@@ -187,14 +186,14 @@ namespace SelroRia.Save
         {
             return _DaysPassed;
         }
-        public bool GetScrapCrashedState(int value)
+        public bool GetScrapCrashedState(int crashIndex)
         {
-            return _ScrapCrashes[value];
+            return _ScrapCrashes[crashIndex];
         }
 
-        public void SetScrapCrashed(int value)
+        public void SetScrapCrashed(int crashIndex)
         {
-            _ScrapCrashes[value] = true;
+            _ScrapCrashes[crashIndex] = true;
         }
 
         public bool GetShipCrashed()
@@ -207,14 +206,14 @@ namespace SelroRia.Save
             _ShipCrashed = value;
         }
 
-        public int GetCacheSpawned(int value)
+        public int GetCacheSpawned(int cacheIndex)
         {
-            return _CacheSpawnedLocations[value];
+            return _CacheSpawnedLocations[cacheIndex];
         }
 
-        public void SetCacheSpawned(int value)
+        public void SetCacheSpawned(int cacheIndex)
         {
-            _CacheSpawnedLocations[value] = 1;
+            _CacheSpawnedLocations[cacheIndex] = 1;
         }
 
         // ship state
@@ -246,11 +245,11 @@ namespace SelroRia.Save
 
         public void SetMoonTriangulated(TriangulateMoon moon)
         {
-            int value = (int)moon;
+            int moonId = (int)moon;
 
-            if (_TriangulatableMoonsList.Contains(value))
+            if (_TriangulatableMoonsList.Contains(moonId))
             {
-                _TriangulatableMoonsList.Remove(value);
+                _TriangulatableMoonsList.Remove(moonId);
             }
         }
 
@@ -260,24 +259,24 @@ namespace SelroRia.Save
         /// </summary>
         public int GetTriangulationState(TriangulateMoon moon)
         {
-            bool default_value = false;
-            bool list_value = false;
+            bool inDefaultList = false;
+            bool inPendingList = false;
 
             if (_TriangulatableMoonsDefault.Contains((int)moon))
             {
-                default_value = true;
+                inDefaultList = true;
             }
 
             if (_TriangulatableMoonsList.Contains((int)moon))
             {
-                list_value = true;
+                inPendingList = true;
             }
 
-            if (default_value == true && list_value == false)
+            if (inDefaultList == true && inPendingList == false)
             {
                 return 1;
             }
-            if(default_value == false)
+            if(inDefaultList == false)
             {
                 return 2;
             }
@@ -311,8 +310,8 @@ namespace SelroRia.Save
         {
             // An empty default set never counts as complete, even though the pending list is empty
             // too.
-            bool value = _TriangulatableMoonsDefault != null && _TriangulatableMoonsDefault.Count > 0 && _TriangulatableMoonsList.Count == 0;
-            if (value) return true;
+            bool allTriangulated = _TriangulatableMoonsDefault != null && _TriangulatableMoonsDefault.Count > 0 && _TriangulatableMoonsList.Count == 0;
+            if (allTriangulated) return true;
             else return false;
         }
 
