@@ -98,7 +98,6 @@ namespace SelroRia.Features
             float TargetPitchA = 0.5f + (1f / 12) * dialState;
             float TargetPitchB = 0.5f + (1f / 12) * correctDialState;
 
-            Vector3 RotValue = new Vector3(0, TargetRotation, 0);
             Quaternion TargetRotationQ = Quaternion.Euler(0, TargetRotation, 0);
 
             DialTransform.rotation = TargetRotationQ;

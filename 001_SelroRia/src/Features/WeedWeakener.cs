@@ -28,9 +28,9 @@ namespace SelroRia.Features
 		/// Rebuilds a TRS matrix with each axis scaled by the same per-frame factor, shrinking by
 		/// default or growing when shrink is false.
 		/// </summary>
-		public static Matrix4x4 ResizeMatrix(Matrix4x4 yourMatrix, float shrinkSpeed, bool shrink = true)
+		public static Matrix4x4 ResizeMatrix(Matrix4x4 matrix, float shrinkSpeed, bool shrink = true)
 		{
-			Matrix4x4 m = yourMatrix;
+			Matrix4x4 m = matrix;
 			var position = (Vector3)m.GetColumn(3);
 
             Vector3 right = m.GetColumn(0);
