@@ -89,7 +89,6 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public enum PlaybackState { Stopped, Playing, Paused }
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;

@@ -71,10 +71,6 @@ namespace UnityEngine.Rendering.HighDefinition
 }
 
 // Namespaces the project imports without using a member of them; one type each so that the imports resolve.
-namespace UnityEngine
-{
-    public class GraphicsBuffer { }
-}
 namespace UnityEngine.UI { public class GridLayoutGroup : Behaviour { } }
 namespace UnityEngine.Rendering { public class Volume : Behaviour { } }
 namespace UnityEngine.Animations.Rigging { public class Rig : Behaviour { } }

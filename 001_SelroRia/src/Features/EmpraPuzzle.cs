@@ -6,9 +6,7 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Unity.Netcode;
 using SelroRia.Patches;
-using static UnityEngine.GraphicsBuffer;
 using System.Runtime.CompilerServices;
-using static UnityEngine.UI.GridLayoutGroup;
 
 namespace SelroRia.Features
 {

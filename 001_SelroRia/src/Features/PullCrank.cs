@@ -12,8 +12,6 @@ using GameNetcodeStuff;
 using LethalLevelLoader;
 using System.Diagnostics;
 using System.Timers;
-using static UnityEngine.ParticleSystem.PlaybackState;
-using static UnityEngine.GraphicsBuffer;
 using Debug = UnityEngine.Debug;
 using Unity.Netcode.Components;
 using UnityEngine.Events;
